@@ -1,0 +1,28 @@
+using Quarimex.Pos.Domain.BO;
+using jalneLio.Common;
+using jalneLio.Common.Hibernate;
+using jalneLio.Common.Hibernate.PeriodicalTasks;
+using jalneLio.Common.Logging;
+using jalneLio.Jobs;
+using NHibernate;
+
+namespace Quarimex.Pos.Host.Jobs
+{
+	internal sealed class LogPosSettingsJob : BaseJob
+	{
+		private static readonly ILog log = BraratroBizLogManager.GetLogger(typeof(LogPosSettingsJob));
+
+		protected override void ExecuteInternal(ISlimJobExecutionContext context, IJobExceptionHandler exceptionHandler)
+		{
+			SessionManager.RunTransacted((ISession session) =>
+			{
+				PosSettings singleton = session.TryGetSingleton<PosSettings>();
+				object[] obj = new object[]
+				{
+					singleton != null ? singleton.ToString() : "NULL"
+				};
+				log.InfoFormat("Current PosSettings: {0}", obj);
+			});
+		}
+	}
+}

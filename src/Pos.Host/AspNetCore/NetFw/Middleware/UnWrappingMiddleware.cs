@@ -1,0 +1,147 @@
+using Loyalty.Pos.Contracts.ApiModel.Bonuses;
+using Loyalty.Pos.Contracts.ApiModel.Discounts;
+using Loyalty.Pos.Contracts.ApiModel.GiftPoints;
+using Loyalty.Pos.Contracts.ApiModel.Promotions;
+using Loyalty.Pos.Contracts.ApiModel.RewardTemplates;
+using Microsoft.AspNetCore.Http;
+using Newtonsoft.Json.Linq;
+using System;
+using System.IO;
+using System.Threading.Tasks;
+
+namespace jalneLio.Common.AspNetCore.NetFw.Middleware
+{
+    public class UnWrappingMiddleware
+    {
+        private readonly RequestDelegate next;
+
+        public UnWrappingMiddleware(RequestDelegate next)
+            => this.next = next;
+
+        public async Task Invoke(HttpContext context)
+        {
+
+            string strValue = await new StreamReader(context.Request.Body).ReadToEndAsync();
+
+            if(!string.IsNullOrEmpty(strValue))
+            {
+                string sSetRequest = strValue;
+
+                try
+                {
+                    var (found, dto) = RewardTemplateDTOWrapper.Resolve(sSetRequest);
+                    if (found)
+                    {
+                        RewardTemplateDTOWrapper rewardTemplateDtoWrapper = new RewardTemplateDTOWrapper(dto);
+
+                        String sbody = Newtonsoft.Json.JsonConvert.SerializeObject(rewardTemplateDtoWrapper);
+
+                        if (!string.IsNullOrEmpty(sbody))
+                        {
+                            byte[] content = System.Text.Encoding.UTF8.GetBytes(sbody);
+                            context.Request.Body = new MemoryStream(content);
+                            context.Request.ContentLength = content.Length;
+                            await next(context);
+                            return;
+                        }
+                        return;
+
+                    }
+                }
+                catch (Exception e)
+                {
+
+                }
+
+                try
+                {
+
+                    {
+                        if (JToken.Parse(sSetRequest) is { } body)
+                        {
+                            if ((CreateDiscountTemplateRequestDto)body.ToObject(typeof(CreateDiscountTemplateRequestDto)) is { } birthday4)
+                            {
+                                String sbody = Newtonsoft.Json.JsonConvert.SerializeObject(birthday4);
+
+                                if (!string.IsNullOrEmpty(sbody))
+                                {
+                                    byte[] content = System.Text.Encoding.UTF8.GetBytes(sbody);
+                                    context.Request.Body = new MemoryStream(content);
+                                    context.Request.ContentLength = content.Length;
+                                    await next(context);
+                                    return;
+                                }
+                            }
+                            if ((UpdateDiscountTemplateRequestDto)body.ToObject(typeof(UpdateDiscountTemplateRequestDto)) is { } birthday3)
+                            {
+                                String sbody = Newtonsoft.Json.JsonConvert.SerializeObject(birthday3);
+
+                                if (!string.IsNullOrEmpty(sbody))
+                                {
+                                    byte[] content = System.Text.Encoding.UTF8.GetBytes(sbody);
+                                    context.Request.Body = new MemoryStream(content);
+                                    context.Request.ContentLength = content.Length;
+                                    await next(context);
+                                    return;
+                                }
+                            }
+                            if ((BirthdayTemplateDetailsDto)body.ToObject(typeof(BirthdayTemplateDetailsDto)) is { } birthday)
+                            {
+                                String sbody = Newtonsoft.Json.JsonConvert.SerializeObject(birthday);
+
+                                if (!string.IsNullOrEmpty(sbody))
+                                {
+                                    byte[] content = System.Text.Encoding.UTF8.GetBytes(sbody);
+                                    context.Request.Body = new MemoryStream(content);
+                                    context.Request.ContentLength = content.Length;
+                                    await next(context);
+                                    return;
+                                }
+                            }
+                            if ((ActivateAchievementTemplateDetailsDto)body.ToObject(typeof(ActivateAchievementTemplateDetailsDto)) is { } activateAchievementTemplateDetailsDto)
+                            {
+                                String sbody = Newtonsoft.Json.JsonConvert.SerializeObject(activateAchievementTemplateDetailsDto);
+
+                                if (!string.IsNullOrEmpty(sbody))
+                                {
+                                    byte[] content = System.Text.Encoding.UTF8.GetBytes(sbody);
+                                    context.Request.Body = new MemoryStream(content);
+                                    context.Request.ContentLength = content.Length;
+                                    await next(context);
+                                    return;
+                                }
+                            }
+
+                            else
+                            {
+                                byte[] content = System.Text.Encoding.UTF8.GetBytes(strValue);
+                                context.Request.Body = new MemoryStream(content);
+                                context.Request.ContentLength = content.Length;
+                                await next(context);
+                                return;
+                            }
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+
+                }
+
+            }
+
+            await next(context);
+        }
+
+        //This method returns body after the first match
+        private string GetTokenValue(JToken bodyToken)
+        {
+            if (bodyToken is JProperty property)
+            {
+                return property.Value.ToString();
+            }
+
+            return bodyToken.First?.ToString();
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using Autofac;
+using iikoCard5.Pos.Common.DI.Modules;
+using jalneLio.Common;
+
+namespace Quarimex.Pos.Host.DI.Modules
+{
+    // This module provides ability to override default app.*.config settings (on runtime).
+    public class OverrideConfigSupportModule : AbstractModule
+    {
+        protected override void Load(ContainerBuilder builder)
+        {
+            builder.Register(c => new AppSettingsFormattedXmlPropertyPlaceholderSource(PosLocalDataHelper.EnsureAppDataPath(), Loyalty.Brand.Resources.BrandInfo.PosServerProductName, "overridableAppSettings"))
+                .As<IPropertyPlaceholderSource>();
+        }
+    }
+}

@@ -1,0 +1,94 @@
+using System;
+using System.Net;
+using System.Runtime.Serialization;
+using Quarimex.Pos.Contracts.Exceptions;
+using jalneLio.Common.Exceptions;
+using jalneLio.Common.Logging;
+using jalneLio.Common.WebApiHelpers;
+using jalneLio.Service.Contracts.Api.Data;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Extensions;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Filters;
+
+namespace Quarimex.Pos.Host.Web.Filters
+{
+    public class FaultExceptionFilter : IExceptionFilter
+    {
+        private static readonly ILog Log = IikoBizLogManager.GetLogger(typeof(FaultExceptionFilter));
+
+        private const int IOOperationAbortedExceptionCode = 995;
+        private const string UnexpectedMessageFormatError = "The incoming message has an unexpected message format";
+        private const string ErrorDescriptionHeader = "ErrorDescription";
+        private const string CodeHeader = "Code";
+        private const string ErrorCodeHeader = "ErrorCode";
+        private const string ErrorStatusCodeHeader = "ErrorStatusCode";
+
+        public void OnException(ExceptionContext context)
+        {
+            Exception? ex = context.Exception;
+            switch (ex)
+            {
+                case PosWebFaultException<QuarimexServiceFault> quarimexFault:
+                    ProvideFault(context, quarimexFault.Detail);
+                    break;
+
+                case { InnerException: System.Net.HttpListenerException httpListenerException } when httpListenerException.ErrorCode == IOOperationAbortedExceptionCode:
+                    Log.Warn(ex.Message);
+                    ProvideFault(context, ex);
+                    break;
+
+                case InvalidOperationException _ when ex.Message.Contains(UnexpectedMessageFormatError):
+                case ApiException
+                {
+                    Status:
+                    HttpStatusCode.Unauthorized
+                       or HttpStatusCode.Conflict
+                       or HttpStatusCode.ExpectationFailed
+                }:
+                    Log.Warn(ex.Message);
+                    ProvideFault(context, ex);
+                    break;
+
+                default:
+                    Log.Error($"Rest protocol error: {ex.Message}", ex);
+                    ProvideFault(context, ex);
+                    break;
+            }
+        }
+
+        private static void ProvideFault(ExceptionContext context, object data, HttpStatusCode? statusCode = null)
+        {
+            context.Result = new JsonResult(data);
+            context.ExceptionHandled = true;
+            context.HttpContext.Response.StatusCode = (int)(statusCode ?? HttpStatusCode.BadRequest);
+        }
+
+        private void ProvideFault(ExceptionContext context, Exception exception)
+        {
+            switch (exception)
+            {
+                case InvalidOperationException _ when exception.Message.Contains(UnexpectedMessageFormatError):
+                    Log.Warn($"InvalidOperationException RequestUri: {context.HttpContext.Request.GetEncodedPathAndQuery()}; ContentType: {context.HttpContext.Request.ContentType}");
+                    break;
+            }
+
+            ErrorInfo errorInfo = exception is PosWebFaultException<ErrorInfo> errorInfoFault
+                ? errorInfoFault.Detail
+                : exception.ToErrorInfo();
+
+            AddErrorInfoToHeaders(context.HttpContext.Response, errorInfo);
+            HttpStatusCode statusCode = exception is SerializationException ? HttpStatusCode.BadRequest : exception is ApiException apiEx ? apiEx.Status : HttpStatusCode.InternalServerError;
+
+            ProvideFault(context, errorInfo, statusCode);
+        }
+
+        private static void AddErrorInfoToHeaders(HttpResponse response, ErrorInfo errorInfo)
+        {
+            response.Headers.Add(ErrorDescriptionHeader, errorInfo.Description);
+            response.Headers.Add(CodeHeader, errorInfo.Code);
+            response.Headers.Add(ErrorCodeHeader, errorInfo.ErrorCode);
+            response.Headers.Add(ErrorStatusCodeHeader, ((int)errorInfo.HttpStatusCode).ToString());
+        }
+    }
+}

@@ -1,0 +1,66 @@
+using midaRex.Pos.Common.Services;
+using jalneLio.Common.Domain.DAL;
+using Quarimex.Pos.Contracts;
+using Quarimex.Pos.Contracts.Data;
+using jalneLio.Common.Hibernate.DAL;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+
+namespace Quarimex.Pos.Host.Web.Controllers
+{
+    [Route("api/v1/posConfiguration/[action]")]
+    [ApiController]
+    [AllowAnonymous]
+    public class QuarimexPosConfigurationV1Controller : ApiBaseQuarimexController<QuarimexPosConfigurationService>, IQuarimexPosConfigurationService
+    {
+        private readonly IVendorSpecificFactory vendorSpecificFactory;
+        private readonly HibernateSessionManager sessionManager;
+        public QuarimexPosConfigurationV1Controller(HibernateSessionManager sessionManager, IVendorSpecificFactory vendorSpecificFactory, QuarimexPosConfigurationService service) : base(service)
+        {
+            this.vendorSpecificFactory = vendorSpecificFactory;
+            this.sessionManager = sessionManager;
+        }
+        
+        [HttpPost, ActionName("updateSettings")]
+        public void UpdateSettings(QuarimexPosSettings settings)
+        {
+            Service.UpdateSettings(settings);
+        }
+        
+        [HttpGet, ActionName("ping")]
+        public PingResult Ping()
+        {
+            return Service.Ping();
+        }
+
+        [HttpPost, ActionName("forceSynchronize")]
+        public void ForceSynchronize()
+        {
+            Service.ForceSynchronize();
+        }
+
+        [HttpPost, ActionName("forceGetCommands")]
+        public void ForceGetCommands()
+        {
+            Service.ForceGetCommands();
+        }
+
+        [HttpGet, ActionName("restartLocalDbInstance")]
+        public void RestartLocalDbInstance(string login, string password)
+        {
+            QuarimexPosConfigurationController.RestartLocalDbInstance(sessionManager, Service, vendorSpecificFactory, login, password);
+        }
+
+        [HttpGet, ActionName("backupLocalDbInstance")]
+        public void BackupLocalDbInstance(string login, string password)
+        {
+            QuarimexPosConfigurationController.BackupLocalDbInstance(sessionManager, Service, vendorSpecificFactory, login, password);
+        }
+
+        [HttpGet, ActionName("grantAccess")]
+        public GrantAccessResult GrantAccess(string login, string password, string userName)
+        {
+            return QuarimexPosConfigurationController.GrantAccess(sessionManager, Service, login, password, userName);
+        }
+    }
+}
