@@ -10,6 +10,7 @@ using Quarimex.Pos.Domain;
 using Quarimex.Pos.Domain.BO;
 using Quarimex.Pos.Domain.BO.Certificate;
 using Quarimex.Pos.Domain.Dal;
+using ProgramType = Quarimex.Pos.Domain.BO.ProgramType;
 
 namespace Quarimex.Pos.Host
 {

@@ -8,7 +8,7 @@ using Quarimex.Pos.Domain.BO.Certificate;
 using Quarimex.Pos.Domain.BO.Guests;
 using Quarimex.Pos.Host.Properties;
 using iikoBiz.Common.Services;
-using iikoCard5.Pos.Synchronization.Services;
+using midaRex.Pos.Synchronization.Services;
 using jalneLio.Common;
 using jalneLio.Common.Domain.Utils;
 using jalneLio.Common.Logging;

@@ -6,14 +6,14 @@ using Autofac;
 using iikoBiz.Auth;
 using iikoBiz.Common.Win;
 using RabbitMqClient;
-using iikoCard5.Pos.Common;
-using iikoCard5.Pos.Common.Config;
-using iikoCard5.Pos.Common.Services;
-using iikoCard5.Pos.Converters;
-using iikoCard5.Pos.Dal.Hibernate;
+using midaRex.Pos.Common;
+using Quarimex.Pos.Host.Config.Providers;
+using midaRex.Pos.Common.Services;
+using Quarimex.Pos.Converters;
+using Quarimex.Pos.Dal.Hibernate;
 using Quarimex.Pos.Domain;
-using iikoCard5.Pos.Synchronization.Services;
-using iikoCard5.Pos.Upgrades;
+using midaRex.Pos.Synchronization.Services;
+using Quarimex.Pos.Upgrades;
 using jalneLio.Base.Configuration.Quartz;
 using jalneLio.Common;
 using jalneLio.Common.Domain.DAL;
@@ -26,6 +26,7 @@ using Microsoft.AspNetCore.Builder;
 using Quartz;
 using jalneLio.Common.Exceptions;
 using Loyalty.Pos.Contracts;
+using SystemTime = jalneLio.Common.SystemTime;
 
 namespace Quarimex.Pos.Host
 {
@@ -192,7 +193,7 @@ namespace Quarimex.Pos.Host
 
 		private static void PosSettings_EntityChanged(object sender, ChangeEntityEventArgs<Domain.BO.PosSettings> e)
 		{
-			iikoCard5.Pos.Synchronization.Helpers.SyncUriHolder.Instance.UpdateBaseUri(e.ChangedEntity.MainServerHost, e.ChangedEntity.BizPortToSync);
+			midaRex.Pos.Synchronization.Helpers.SyncUriHolder.Instance.UpdateBaseUri(e.ChangedEntity.MainServerHost, e.ChangedEntity.BizPortToSync);
 		}
 
 		protected override void StopServices()

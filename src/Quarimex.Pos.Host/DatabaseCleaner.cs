@@ -1,4 +1,4 @@
-using iikoCard5.Pos.Converters;
+using Quarimex.Pos.Converters;
 using jalneLio.Common;
 using jalneLio.Common.Domain.DAL;
 using jalneLio.Common.Hibernate;
@@ -7,7 +7,7 @@ using System.Threading;
 
 namespace Quarimex.Pos.Host
 {
-	using iikoCard5.Pos.Common;
+	using midaRex.Pos.Common;
 
 	public class DatabaseCleaner : IDatabaseCleaner
 	{

@@ -6,6 +6,7 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using Autofac;
+using Quarimex.Pos.Host.Config.Providers;
 using Quarimex.Pos.Host.Web;
 using midaRex.Pos.Common.Config;
 using jalneLio.Common;
@@ -47,8 +48,8 @@ namespace Quarimex.Pos.Host
 
 			SetLogsPath();
 
-			BraratroBizLogManager.SetLogManager(new Log4NetLogManagerWrapper());
-			log = BraratroBizLogManager.GetLogger(typeof(AspNetQuarimexService));
+			IikoBizLogManager.SetLogManager(new Log4NetLogManagerWrapper());
+			log = IikoBizLogManager.GetLogger(typeof(AspNetQuarimexService));
 
 			if (log != null)
 			{
@@ -90,7 +91,7 @@ namespace Quarimex.Pos.Host
 				@"Config\log4net\log4net.config");
 			var logPath = PosLocalDataHelper.GetLogsPath();
 
-			BraratroBizLogManager.SetLogsPath(log4NetConfigPath, logPath, log4NetExe);
+			IikoBizLogManager.SetLogsPath(log4NetConfigPath, logPath, log4NetExe);
 		}
 
 		private static void InitializeAppSettingsProvider()

@@ -3,8 +3,8 @@ using System.Text;
 using Quarimex.Pos.Contracts;
 using Quarimex.Pos.Contracts.Data;
 using iikoBiz.LocalDb;
-using iikoCard5.Pos.Common;
-using iikoCard5.Pos.Common.Services;
+using midaRex.Pos.Common;
+using midaRex.Pos.Common.Services;
 using Quarimex.Pos.Domain;
 using Quarimex.Pos.Domain.BO;
 using jalneLio.Common;
@@ -15,7 +15,7 @@ using jalneLio.Common.Logging;
 using NHibernate;
 using System.Security.Authentication;
 
-using iikoCard5.Pos.Common.Config;
+using midaRex.Pos.Common.Config;
 
 namespace Quarimex.Pos.Host
 {
@@ -83,7 +83,7 @@ namespace Quarimex.Pos.Host
 		internal static void BackupLocalDbInstance(HibernateSessionManager sessionManager,
 			QuarimexPosConfigurationService service, IVendorSpecificFactory specificFactory, string login, string password)
 		{
-			Log.Info("Database backup requested " + BaseQuarimexPosService.TerminalIdForLog);
+			Log.Info("Database backup requested " + BaseQuarimexController.TerminalIdForLog);
 			var posSettings = sessionManager.CallTransacted(session => session.TryGetSingleton<PosSettings>());
 			var checkResult = service.CheckLoginPassword(posSettings, login, password);
 			if (!checkResult.Success)
@@ -102,7 +102,7 @@ namespace Quarimex.Pos.Host
 		internal static GrantAccessResult GrantAccess(HibernateSessionManager sessionManager,
 			QuarimexPosConfigurationService service, string login, string password, string userName)
 		{
-			Log.InfoFormat("GrantAccess requested for userName {0}{1}", userName, BaseQuarimexPosService.TerminalIdForLog);
+			Log.InfoFormat("GrantAccess requested for userName {0}{1}", userName, BaseQuarimexController.TerminalIdForLog);
 			var posSettings = sessionManager.CallTransacted(session => session.TryGetSingleton<PosSettings>());
 			var checkResult = service.CheckLoginPassword(posSettings, login, password);
 			if (!checkResult.Success)

@@ -1,7 +1,7 @@
 using Quarimex.Pos.Contracts;
 using Quarimex.Pos.Contracts.Data;
 using Quarimex.Pos.Contracts.Data.Guests;
-using iikoCard5.Pos.Common.Services;
+using midaRex.Pos.Common.Services;
 using Quarimex.Pos.Domain;
 
 namespace Quarimex.Pos.Host

@@ -1,8 +1,8 @@
 using System;
 using Quarimex.Pos.Contracts;
 using Quarimex.Pos.Contracts.Data;
-using iikoCard5.Pos.Common.Services;
-using iikoCard5.Pos.Synchronization.Services;
+using midaRex.Pos.Common.Services;
+using midaRex.Pos.Synchronization.Services;
 
 namespace Quarimex.Pos.Host
 {

@@ -20,7 +20,7 @@ using NHibernate;
 
 namespace Quarimex.Pos.Host {
 	public abstract class BaseQuarimexController {
-		protected static readonly ILog Log = BraratroBizLogManager.GetLogger(typeof(BaseQuarimexController));
+		protected static readonly ILog Log = IikoBizLogManager.GetLogger(typeof(BaseQuarimexController));
 		private readonly HibernateSessionManager sessionManager;
 		protected readonly UniformSynchronizeService syncService;
 
@@ -32,7 +32,7 @@ namespace Quarimex.Pos.Host {
 		/// <summary>
 		/// Ид терминала сервера, с которого сделан запрос к Quarimex'у. Используется для логгирования.
 		/// </summary>
-		protected static string TerminalIdForLog => ThreadLocalCollection.GetValueOrDefault("terminalId") is string s ? ", terminalId " + s : null;
+		protected internal static string TerminalIdForLog => ThreadLocalCollection.GetValueOrDefault("terminalId") is string s ? ", terminalId " + s : null;
 
 		protected virtual HibernateSessionManager GetSessionManager() => sessionManager;
 

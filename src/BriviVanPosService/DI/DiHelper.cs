@@ -31,7 +31,7 @@ namespace Quarimex.Pos.Host.DI
 			return builder.Build();
 		}
 
-        private static void RegisterBuildCallback(ILifetimeScope scope)
+        internal static void RegisterBuildCallback(ILifetimeScope scope)
         {
             SetConfigPlaceholderSource(scope);
             PreparePosSettingsManager();

@@ -10,7 +10,7 @@ namespace Quarimex.Pos.Host.Extensions
 {
 	public static class PosOrderExtensions
 	{
-		private static readonly ILog Log = BraratroBizLogManager.GetLogger(typeof(PosOrderExtensions));
+		private static readonly ILog Log = IikoBizLogManager.GetLogger(typeof(PosOrderExtensions));
 
 		public static void UpdateFromDto(this Domain.BO.PosOrder order,
 			Contracts.Data.Order dto,
@@ -33,7 +33,7 @@ namespace Quarimex.Pos.Host.Extensions
 			}
 		}
 
-		public static void UpdateGuest(Domain.BO.PosOrder order, AuthGuestResult authGuestResult)
+		public static void UpdateGuest(this Domain.BO.PosOrder order, AuthGuestResult authGuestResult)
 		{
 			if (!authGuestResult.Success)
 			{

@@ -10,7 +10,7 @@ namespace Quarimex.Pos.Host.Jobs
 {
 	internal sealed class LogPosSettingsJob : BaseJob
 	{
-		private static readonly ILog log = BraratroBizLogManager.GetLogger(typeof(LogPosSettingsJob));
+		private static readonly ILog log = IikoBizLogManager.GetLogger(typeof(LogPosSettingsJob));
 
 		protected override void ExecuteInternal(ISlimJobExecutionContext context, IJobExceptionHandler exceptionHandler)
 		{

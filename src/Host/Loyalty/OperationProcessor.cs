@@ -13,7 +13,7 @@ namespace Quarimex.Pos.Host.Loyalty
 {
 	public class OperationProcessor
 	{
-		private static readonly ILog Log = BraratroBizLogManager.GetLogger(typeof(OperationProcessor));
+		private static readonly ILog Log = IikoBizLogManager.GetLogger(typeof(OperationProcessor));
 
 		private readonly ISession session;
 

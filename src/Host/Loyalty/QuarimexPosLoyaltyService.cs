@@ -24,11 +24,15 @@ namespace Quarimex.Pos.Host.Loyalty
 
     using NHibernate;
 
+    using ChequeGenerationMode = Quarimex.Pos.Contracts.Data.ChequeGenerationMode;
+    using DiscountsMode = LoyaltyProgramEngine.Context.DiscountsMode;
+    using Guest = Domain.BO.Guest;
+    using GuestCategory = Domain.BO.GuestCategory;
     using PosOrder = Domain.BO.PosOrder;
 
     public class QuarimexPosLoyaltyService
     {
-        private static readonly ILog Log = BraratroBizLogManager.GetLogger(typeof(QuarimexPosLoyaltyService));
+        private static readonly ILog Log = IikoBizLogManager.GetLogger(typeof(QuarimexPosLoyaltyService));
 
         private readonly ILoyaltyEnginePrintService loyaltyEnginePrintService;
 

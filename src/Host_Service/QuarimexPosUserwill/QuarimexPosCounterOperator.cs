@@ -7,6 +7,7 @@ using LoyaltyProgramEngine.Context.Counter;
 using LoyaltyProgramEngine.Context.OperatorInterfaces;
 using NHibernate;
 using CounterMetric = LoyaltyProgramEngine.Context.Counter.CounterMetric;
+using CounterPeriod = LoyaltyProgramEngine.Context.Counter.CounterPeriod;
 
 namespace Quarimex.Pos.Host
 {

@@ -12,7 +12,7 @@ namespace Quarimex.Pos.Host.Web
 
 		public LoggerWrapper()
 		{
-			logInstance = BraratroBizLogManager.GetLogger(typeof(T));
+			logInstance = IikoBizLogManager.GetLogger(typeof(T));
 		}
 
 		public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception,

@@ -14,6 +14,9 @@ using LoyaltyProgramEngine;
 using LoyaltyProgramEngine.Context;
 using NHibernate;
 using Resto.Framework.Common;
+using Certificate = LoyaltyProgramEngine.Context.Certificate;
+using ChequeGenerationMode = Quarimex.Pos.Contracts.Data.ChequeGenerationMode;
+using DiscountsMode = LoyaltyProgramEngine.Context.DiscountsMode;
 
 namespace Quarimex.Pos.Host
 {

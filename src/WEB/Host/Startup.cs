@@ -6,7 +6,7 @@ using Autofac.Builder;
 using Autofac.Extensions.DependencyInjection;
 using Quarimex.Pos.Host.Web.Auth;
 using Quarimex.Pos.Host.Web.Filters;
-using iikoCard5.Pos.Common.DI;
+using midaRex.Pos.Common.DI;
 using jalneLio.Common.AspNetCore.Middleware;
 using jalneLio.Common.AspNetCore.Middleware.Filters;
 using jalneLio.Common.AspNetCore.NetFw.Converter;
@@ -23,7 +23,7 @@ using Microsoft.AspNetCore.Cors.Infrastructure;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.HttpOverrides;
-using Microsoft.AspNetCore.Internal;
+using Quarimex.Pos.Host.Extensions;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Formatters;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
@@ -88,7 +88,7 @@ namespace Quarimex.Pos.Host.Web
                     settings.Error += (s, args) => { Log.Error($"Request parse error at {args.ErrorContext.Path}", args.ErrorContext.Error); };
                 })
                 .AddControllersAsServices()
-                .SetCompatibilityVersion(CompatibilityVersion.Version_2_2);
+                .SetCompatibilityVersion(CompatibilityVersion.Version_2_1);
 
             services.Configure<KestrelServerOptions>(options => { options.AllowSynchronousIO = true; });
             services.Configure<ApiBehaviorOptions>(options => { options.SuppressModelStateInvalidFilter = true; });
@@ -154,9 +154,6 @@ namespace Quarimex.Pos.Host.Web
             }
 
             app.UseMiddleware<FixDoubleSlashesMiddleware>();
-#pragma warning disable ASP0001
-            app.UseEndpointRouting();
-#pragma warning restore ASP0001
             app.Use(
                 async (context, next) =>
                 {
@@ -178,7 +175,7 @@ namespace Quarimex.Pos.Host.Web
                     await next.Invoke();
                 });
             app.UseForwardedHeaders(new ForwardedHeadersOptions { ForwardedHeaders = ForwardedHeaders.XForwardedFor | ForwardedHeaders.XForwardedProto });
-            app.UseCustomExceptionHandler(rethrow: false);
+            app.UseCustomExceptionHandler(checkForHandleAttribute: false);
             app.UseCustom404Handler(request => Log.Warn($"Endpoint not found : {request.Method} {request.Path}"));
 
             app.Use(async (context, next) =>
@@ -191,7 +188,7 @@ namespace Quarimex.Pos.Host.Web
 
             app.UseAuthentication();
 #pragma warning disable ASP0010, ASP0024
-            app.UseEndpoint();
+            app.UseMvc();
 #pragma warning restore
         }
     }

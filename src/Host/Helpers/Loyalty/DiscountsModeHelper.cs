@@ -7,11 +7,11 @@ namespace Quarimex.Pos.Host.Loyalty
 {
     internal static class DiscountsModeHelper
     {
-        public static void SetBuilderDiscountsMode(PosOrder existingOrder, Contracts.Data.DiscountsMode requestDiscountsMode, LoyaltyEngineContextBuilder builder)
+        public static void SetBuilderDiscountsMode(PosOrder buildOrder, Contracts.Data.DiscountsMode postUpdateDiscounts, LoyaltyEngineContextBuilder builder)
         {
-            if (existingOrder.DiscountsMode == Domain.BO.DiscountsMode.RecalculationNeeded)
+            if (buildOrder.DiscountsMode == Domain.BO.DiscountsMode.RecalculationNeeded)
             {
-                if (requestDiscountsMode.HasFlag(Contracts.Data.DiscountsMode.ManualRepriceItems))
+                if (postUpdateDiscounts.HasFlag(Contracts.Data.DiscountsMode.ManualRepriceItems))
                 {
                     builder.DiscountsMode &= ~LoyaltyProgramEngine.Context.DiscountsMode.PreserveOnRepricing;
                 }
@@ -22,7 +22,7 @@ namespace Quarimex.Pos.Host.Loyalty
             }
             else
             {
-                if (requestDiscountsMode.HasFlag(Contracts.Data.DiscountsMode.ManualRepriceItems))
+                if (postUpdateDiscounts.HasFlag(Contracts.Data.DiscountsMode.ManualRepriceItems))
                 {
                     builder.DiscountsMode |= LoyaltyProgramEngine.Context.DiscountsMode.PreserveOnRepricing;
                 }

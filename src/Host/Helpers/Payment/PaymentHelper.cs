@@ -15,6 +15,7 @@ using LoyaltyProgramEngine.WalletOperations;
 using LoyaltyProgramEngine.Actions.Payment;
 using LoyaltyProgramEngine.Context;
 using Quarimex.Pos.Domain.Dal;
+using OrderItem = Quarimex.Pos.Domain.BO.OrderItem;
 
 namespace Quarimex.Pos.Host.Payment
 {

@@ -11,6 +11,14 @@ namespace Quarimex.Pos.Host.Config.Providers {
 			return ConfigHelper.Instance.GetValue(key, Section);
 		}
 
+		public string GetStringValue(string key, string defaultValue) {
+			return Section[key] == null ? defaultValue : GetStringValue(key);
+		}
+
+		public int GetIntValue(string key, int defaultValue) {
+			return Section[key] == null ? defaultValue : GetIntValue(key);
+		}
+
 		public bool GetBoolValue(string key) {
 			return Boolean.Parse(GetStringValue(key));
 		}
@@ -51,6 +59,10 @@ namespace Quarimex.Pos.Host.Config.Providers {
 		public const string ImmutableAppSettings = "immutableAppSettings";
 
 		public static AbstractAppSettingsProvider Instance { get; } = new AppSettingsProvider();
+
+		public static void Initialize(NameValueCollection settings) {
+			((AppSettingsProvider) Instance).Section = settings;
+		}
 
 		private AppSettingsProvider() {
 			Section = new NameValueCollection();

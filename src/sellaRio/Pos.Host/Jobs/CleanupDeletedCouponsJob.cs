@@ -1,6 +1,6 @@
 using System;
 using System.Diagnostics;
-using iikoCard5.Pos.Synchronization.Jobs;
+using jalneLio.Common.Hibernate.PeriodicalTasks;
 using jalneLio.Common;
 using jalneLio.Common.Logging;
 using static Quarimex.Pos.Domain.Repositories;

@@ -1,5 +1,5 @@
 using System;
-using iikoCard5.Pos.Synchronization.Jobs;
+using jalneLio.Common.Hibernate.PeriodicalTasks;
 using jalneLio.Common;
 using jalneLio.Common.Logging;
 using static Quarimex.Pos.Domain.Repositories;
@@ -15,7 +15,7 @@ namespace Quarimex.Pos.Host.Jobs
             var deletedCount = SessionManager.CallTransacted(session =>
             {
                 Log.Debug("Cleaning up out-dated (to " + deleteBefore.ToShortDateString() + " and earlier) external programs has been started");
-                return Program.DeleteExternalProgramsBeforeDate(session, deleteBefore);
+                return Domain.Repositories.Program.DeleteExternalProgramsBeforeDate(session, deleteBefore);
             });
             if (deletedCount > 0)
             {

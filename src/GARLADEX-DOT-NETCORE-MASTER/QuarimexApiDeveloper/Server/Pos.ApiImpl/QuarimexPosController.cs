@@ -59,6 +59,9 @@ namespace Quarimex.Pos.Host
     using Resto.Framework.Common;
 
     using CalculateComboPriceResult = Quarimex.Pos.Contracts.Data.CalculateComboPriceResult;
+    using AuthType = Domain.BO.AuthType;
+    using Certificate = Domain.BO.Certificate.Certificate;
+    using ChequeGenerationMode = Quarimex.Pos.Contracts.Data.ChequeGenerationMode;
     using ComboGroupInfo = Quarimex.Pos.Contracts.Data.ComboGroupInfo;
     using ComboSpecification = Quarimex.Pos.Contracts.Data.ComboSpecification;
     using DiscountsMode = LoyaltyProgramEngine.Context.DiscountsMode;
@@ -73,7 +76,7 @@ namespace Quarimex.Pos.Host
         UseSynchronizationContext = false,
         ConcurrencyMode = ConcurrencyMode.Multiple)]
     [CallbackBehavior(UseSynchronizationContext = false)]
-    public sealed class QuarimexPosController : BaseQuarimexController, IQuarimexService
+    public sealed partial class QuarimexPosController : BaseQuarimexController, IQuarimexService
     {
         private static readonly ILog FailedCloseLog = IikoBizLogManager.GetLogger("FailedCloseRequests");
 
@@ -1839,8 +1842,8 @@ namespace Quarimex.Pos.Host
             return GuestsHelper.AuthorizeGuest(
                 session: ctx.Session,
                 authData: authData,
-                shouldCreateGuest: ctx.OrganizationSettings.GuestsCheckinMode.HasFlag(GuestsCheckinMode.CreateGuestsOnServer),
-                isLegacyMode: ctx.OrganizationSettings.PosSyncMode == PosSyncMode.Legacy,
+                checkMainForMissingGuests: ctx.OrganizationSettings.GuestsCheckinMode.HasFlag(GuestsCheckinMode.CreateGuestsOnServer),
+                searchByPhoneIgnoreScope: ctx.OrganizationSettings.PosSyncMode == PosSyncMode.Legacy,
                 syncService: this.syncService);
         }
 

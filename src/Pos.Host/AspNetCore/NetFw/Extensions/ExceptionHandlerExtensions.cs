@@ -43,7 +43,7 @@ namespace jalneLio.Common.AspNetCore.NetFw.Extensions
                 };
                 await context.Response.WriteAsync(JsonConvert.SerializeObject(errorInfo));
 
-                var logger = BraratroBizLogManager.GetLogger(typeof(ExceptionHandlerExtensions));
+                var logger = IikoBizLogManager.GetLogger(typeof(ExceptionHandlerExtensions));
                 var ex = error.Error;
                 if (exception is ApiException {LogLevel: ApiExceptionLogLevel.Warn} warnException)
                 {

@@ -21,7 +21,7 @@ namespace Quarimex.Pos.Host
             this.posServerState = posServerState;
         }
 
-        protected static readonly ILog Log = BraratroBizLogManager.GetLogger(typeof(BaseQuarimexController<T>));
+        protected static readonly ILog Log = IikoBizLogManager.GetLogger(typeof(BaseQuarimexController<T>));
 
         public T Service { get; protected set; }
 

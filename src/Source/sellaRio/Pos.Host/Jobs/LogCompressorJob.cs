@@ -1,7 +1,7 @@
 using jalneLio.Common.Hibernate.PeriodicalTasks;
 using jalneLio.Common;
 using jalneLio.Common.Logging;
-using iikoCard5.Pos.Common.Config;
+using Quarimex.Pos.Host.Config.Providers;
 
 namespace Quarimex.Pos.Host.Jobs
 {

@@ -6,7 +6,7 @@ using midaRex.Pos.Common;
 using jalneLio.Common.Exceptions;
 using jalneLio.Common.Logging;
 using Quarimex.Pos.Domain;
-using braratroBiz.Auth.Security;
+using iikoBiz.Auth.Security;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Authorization;
 using Microsoft.AspNetCore.Mvc.Filters;

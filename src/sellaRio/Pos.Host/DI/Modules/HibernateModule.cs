@@ -5,9 +5,9 @@ using System.Reflection;
 using Autofac;
 using iikoBiz.LocalDb;
 using iikoBiz.SQLite;
-using iikoCard5.Pos.Common;
-using iikoCard5.Pos.Common.DI;
-using iikoCard5.Pos.Common.DI.Modules;
+using midaRex.Pos.Common;
+using Quarimex.Pos.Host.Extensions;
+using midaRex.Pos.Common.DI.Modules;
 using jalneLio.Common;
 using jalneLio.Common.Domain.DAL;
 using jalneLio.Common.Hibernate.DAL;
@@ -19,8 +19,8 @@ using NHibernate.Cfg;
 using NHibernate.Cfg.Loquacious;
 using NHibernate.Connection;
 using NHibernate.Transaction;
-using iikoCard5.Pos.Dal.Hibernate.Mappings.Sqlite;
-using iikoCard5.Pos.Dal.Hibernate.Mappings.MsSql;
+using Quarimex.Pos.Dal.Hibernate.Mappings.Sqlite;
+using Quarimex.Pos.Dal.Hibernate.Mappings.MsSql;
 using Quarimex.Pos.Upgrades;
 
 namespace Quarimex.Pos.Host.DI.Modules

@@ -1,6 +1,6 @@
 using Autofac;
-using iikoCard5.Pos.Common.DI;
-using iikoCard5.Pos.Common.DI.Modules;
+using Quarimex.Pos.Host.Extensions;
+using midaRex.Pos.Common.DI.Modules;
 using jalneLio.Common.Logging;
 using jalneLio.Common.Logging.Log4Net;
 using Quarimex.Pos.Host.Web;

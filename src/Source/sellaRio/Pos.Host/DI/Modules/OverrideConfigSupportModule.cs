@@ -1,5 +1,5 @@
 using Autofac;
-using iikoCard5.Pos.Common.DI.Modules;
+using midaRex.Pos.Common.Config;
 using jalneLio.Common;
 
 namespace Quarimex.Pos.Host.DI.Modules
@@ -9,7 +9,7 @@ namespace Quarimex.Pos.Host.DI.Modules
     {
         protected override void Load(ContainerBuilder builder)
         {
-            builder.Register(c => new AppSettingsFormattedXmlPropertyPlaceholderSource(PosLocalDataHelper.EnsureAppDataPath(), Loyalty.Brand.Resources.BrandInfo.PosServerProductName, "overridableAppSettings"))
+            builder.Register(c => new AppSettingsFormattedXmlPropertyPlaceholderSource(PosLocalDataHelper.EnsureAppDataPath(), global::Loyalty.Brand.Resources.BrandInfo.PosServerProductName, "overridableAppSettings"))
                 .As<IPropertyPlaceholderSource>();
         }
     }

@@ -1,0 +1,76 @@
+using Quarimex.Pos.Contracts;
+using Quarimex.Pos.Contracts.Data;
+using Quarimex.Pos.Contracts.Data.Requests;
+
+namespace midaRex.Pos.Common.Services
+{
+	public interface IQuarimexPosService
+	{
+		string GetAccessToken(string userName, string password, string terminalId = null, string clientProtocol = null,
+			string clientType = null, string machineName = null, string rmsVersion = null);
+
+		string RequestAccessToken(AccessTokenRequest request);
+
+		CheckinResult Checkin(CheckinRequest request);
+
+		AuthorizeResult Authorize(AuthorizeRequest request);
+
+		void UnbindGuestFromOrder(UnbindGuestFromOrderRequest request);
+
+		void UnbindAllCouponsFromOrder(UnbindAllCouponsFromOrderRequest request);
+
+		void UnbindCouponFromOrder(UnbindCouponFromOrderRequest request);
+
+		CheckinResult UpdateOrder(UpdateOrderRequest request);
+
+		CombosInfoResult GetCombosInfo(GetCombosInfoRequest request);
+
+		ComboSpecification GetComboSpecification(GetComboSpecificationRequest request);
+
+		OptimalCombosResult GetOptimalCombos(GetOptimalCombosRequest request);
+
+		CheckinResult GetPayments(GetPaymentsRequest request);
+
+		void Pay(PayRequest request);
+
+		void CancelPay(CancelPayRequest request);
+
+		CloseResult Close(CloseRequest request);
+
+		RefundResult Refund(RefundRequest request);
+
+		RefundResult RefundExternal(RefundExternalRequest request);
+
+		void Reset(ResetRequest request);
+
+		void Abort(AbortRequest request);
+
+		decimal GetComboProductPrice(GetComboProductPriceRequest request);
+
+		decimal GetComboPrice(GetComboPriceRequest request);
+
+		CalculateComboPriceResult CheckAndGetComboPrice(GetComboPriceRequest request);
+
+		void BindCertificate(BindCertificateRequest request);
+
+		void PostFrontMonitoringData(PostFrontMonitoringDataRequest request);
+
+		ValidateCouponsResult ValidateCoupons(ValidateCouponsRequest request);
+
+		GetRefillSumResponse GetRefillSum(GetRefillSumRequest request);
+	}
+
+	// The guests API as the controllers call it on their service.
+	public interface IQuarimexGuestService : IQuarimexGuestsService
+	{
+	}
+
+	public interface IProgramsService
+	{
+		SaveProgramsResponse Save(SaveProgramsRequest request);
+
+		DeleteProgramsResponse DeleteAllPrograms();
+
+		GetProgramsMaxRevisionResponse GetMaxRevision();
+	}
+}

@@ -1,0 +1,16 @@
+using jalneLio.Common;
+using jalneLio.Common.Hibernate.PeriodicalTasks;
+using midaRex.Pos.Synchronization.Services;
+
+namespace midaRex.Pos.Synchronization.Jobs
+{
+	public sealed class PosGetServerCommandsJob : BaseJob
+	{
+		public ServerCommandsService ServerCommandsService { private get; set; }
+
+		protected override void ExecuteInternal(ISlimJobExecutionContext context, IJobExceptionHandler exceptionHandler)
+		{
+			ServerCommandsService.ProcessServerCommands();
+		}
+	}
+}
