@@ -2,19 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using jalneLio.Common;
-using Loyalty.Brand.Resources;
 
 namespace midaRex.Pos.Common.Config
 {
 	public static class PosLocalDataHelper
 	{
-		public static string EnsureAppDataPath() => AppEnvironment.GetAppDataLocation(BrandInfo.PosServerProductName);
+		public static string EnsureAppDataPath() => AppEnvironment.GetAppDataLocation("iikoCard5");
 
 		public static string GetLogsPath() => Directory.CreateDirectory(Path.Combine(EnsureAppDataPath(), "Logs")).FullName;
 
 		public static string GetTraceLogPath() => Path.Combine(GetLogsPath(), "trace.log");
 
-		// Прежние версии хранили данные в папке Data рядом с программой: они переносятся в папку данных, если их там ещё нет.
+		// older versions kept their data in a Data folder beside the program: copied into the data folder unless already there
 		public static IList<Exception> MigrateLegacyDataSafe()
 		{
 			var errors = new List<Exception>();

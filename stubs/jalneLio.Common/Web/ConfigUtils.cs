@@ -14,7 +14,7 @@ namespace jalneLio.Common.Web
 		// the same file that AppSettingsFormattedXmlPropertyPlaceholderSource reads
 		public static void LoadOverrides(NameValueCollection settings, ILog log)
 		{
-			var path = Path.Combine(AppEnvironment.GetAppDataLocation(BrandInfo.PosServerProductName), BrandInfo.PosServerProductName + ".config");
+			var path = Path.Combine(AppEnvironment.GetAppDataLocation("iikoCard5"), BrandInfo.PosServerProductName + ".config");
 			if (!File.Exists(path))
 			{
 				return;

@@ -1,0 +1,149 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using MainServer;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Quarimex.Pos.Tests
+{
+	// Starts the program as the README does (mono Quarimex.Pos.Host.exe, port 7001) with a data folder of its own,
+	// connected to the main server's stand-in (stubs/MainServer) fed with a copy of its example data.
+	public sealed class ProgramFixture : IDisposable
+	{
+		public const string Login = "pos";
+		public const string Password = "pos-password";
+
+		private static readonly HttpClient Http = new HttpClient { BaseAddress = new Uri("http://localhost:7001/"), Timeout = TimeSpan.FromMinutes(2) };
+		private readonly Process process;
+
+		public ProgramFixture()
+		{
+			Root = Path.Combine(Path.GetTempPath(), "pos-tests-" + Guid.NewGuid().ToString("N"));
+			DataFolder = Directory.CreateDirectory(Path.Combine(Root, "iikoCard5")).FullName;
+			File.WriteAllText(Path.Combine(DataFolder, "iikoCard5POS.config"),
+				"<configuration><overridableAppSettings><add key=\"StandaloneMode\" value=\"false\" />" +
+				"<add key=\"synchronizeJob.schedule\" value=\"\" /><add key=\"getServerCommandsJob.schedule\" value=\"\" />" +
+				"</overridableAppSettings></configuration>");
+
+			MainServerData = Path.Combine(Root, "main-data.json");
+			File.Copy(Path.Combine(SourceRoot, "stubs", "MainServer", "example-data.json"), MainServerData);
+			MainServerPort = FreePort();
+			MainServer = new MainServerHost(MainServerPort, MainServerData);
+			MainServer.Start();
+
+			var exe = Path.Combine(SourceRoot, "src", "bin", "Debug", "net48", "Quarimex.Pos.Host.exe");
+			var start = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+			start.EnvironmentVariables["XDG_DATA_HOME"] = Root;
+			process = Process.Start(start);
+			process.OutputDataReceived += (_, e) => { };
+			process.ErrorDataReceived += (_, e) => { };
+			process.BeginOutputReadLine();
+			process.BeginErrorReadLine();
+
+			for (var i = 0; Call(HttpMethod.Get, "api/v1/posConfiguration/ping").Status != HttpStatusCode.OK; i++)
+			{
+				Assert.False(process.HasExited || i > 240, "the program did not start; see " + LogText());
+				Thread.Sleep(500);
+			}
+			Assert.Equal(HttpStatusCode.OK, Post("api/v1/posConfiguration/updateSettings",
+				new { login = Login, password = Password, mainServerHost = "localhost", bizPortToSync = MainServerPort }).Status);
+		}
+
+		public string Root { get; }
+		public string DataFolder { get; }
+		public string MainServerData { get; }
+		public int MainServerPort { get; }
+		public MainServerHost MainServer { get; }
+
+		public static string SourceRoot
+		{
+			get
+			{
+				var dir = AppDomain.CurrentDomain.BaseDirectory;
+				while (!File.Exists(Path.Combine(dir, "Program.sln")))
+					dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
+				return dir;
+			}
+		}
+
+		public string LogText()
+		{
+			var log = Path.Combine(DataFolder, "Logs", "LoyaltyPos.log");
+			using (var stream = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+				return new StreamReader(stream).ReadToEnd();
+		}
+
+		public string Token(string login = Login, string password = Password) =>
+			Call(HttpMethod.Get, $"api/v1/getAccessToken?userName={login}&password={password}").Json.Value<string>();
+
+		public Reply Post(string path, object body, string token = null) => Call(HttpMethod.Post, path, body, token);
+
+		public Reply Call(HttpMethod method, string path, object body = null, string token = null)
+		{
+			var request = new HttpRequestMessage(method, path);
+			if (body != null)
+				request.Content = new StringContent(body as string ?? JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+			if (token != null)
+				request.Headers.Add("AccessToken", token);
+			try
+			{
+				using (var response = Http.SendAsync(request).Result)
+				{
+					var text = response.Content.ReadAsStringAsync().Result;
+					return new Reply(response.StatusCode, text, response);
+				}
+			}
+			catch (AggregateException)
+			{
+				return new Reply(0, null, null);
+			}
+		}
+
+		public void Dispose()
+		{
+			if (!process.HasExited)
+			{
+				Process.Start("kill", "-TERM " + process.Id).WaitForExit();
+				if (!process.WaitForExit(30000))
+					process.Kill();
+			}
+			MainServer.Dispose();
+		}
+
+		private static int FreePort()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
+		}
+	}
+
+	public sealed class Reply
+	{
+		public Reply(HttpStatusCode status, string text, HttpResponseMessage response)
+		{
+			Status = status;
+			Text = text;
+			Headers = response?.Headers;
+		}
+
+		public HttpStatusCode Status { get; }
+		public string Text { get; }
+		public System.Net.Http.Headers.HttpResponseHeaders Headers { get; }
+		public JToken Json => string.IsNullOrEmpty(Text) ? null : JToken.Parse(Text);
+	}
+
+	[CollectionDefinition("program")]
+	public class ProgramCollection : ICollectionFixture<ProgramFixture>
+	{
+	}
+}
