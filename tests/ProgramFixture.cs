@@ -11,6 +11,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Quarimex.Pos.Tests
 {
 	// Starts the program as the README does (mono Quarimex.Pos.Host.exe, port 7001) with a data folder of its own,
@@ -115,6 +117,13 @@ namespace Quarimex.Pos.Tests
 					process.Kill();
 			}
 			MainServer.Dispose();
+			try
+			{
+				Directory.Delete(Root, true);
+			}
+			catch (IOException)
+			{
+			}
 		}
 
 		private static int FreePort()
