@@ -32,6 +32,7 @@ namespace midaRex.Pos.Synchronization.Services
 			("apiClients", typeof(ApiClient), new (string, Type)[0]),
 			("categories", typeof(GuestCategory), new (string, Type)[0]),
 			("programs", typeof(Program), new[] { ("wallets", typeof(Wallet)), ("campaigns", typeof(MarketingCampaign)) }),
+			("campaignWalletBindings", typeof(MarketingCampaignToWalletBinding), new (string, Type)[0]),
 			("guests", typeof(Guest), new[] { ("cards", typeof(MagnetCard)), ("wallets", typeof(UserWallet)) }),
 			("certificates", typeof(Certificate), new (string, Type)[0]),
 			("coupons", typeof(Coupon), new (string, Type)[0])
