@@ -51,7 +51,13 @@ namespace Quarimex.Pos.Host
 
 		public AuthorizeResult TryFindGuest(AuthData authData) => CallTransactedWrapException(session =>
 		{
-			var result = GuestsHelper.TryAuthorizeGuest(session, authData, false);
+			var settings = session.GetSingleton<OrganizationSettings>();
+			var result = GuestsHelper.TryAuthorizeGuest(session, authData, settings.PosSyncMode == PosSyncMode.Legacy);
+			if (!result.Success && settings.GuestsCheckinMode.HasFlag(GuestsCheckinMode.CreateGuestsOnServer))
+			{
+				syncService.SyncSingleGuest(session, authData);
+				result = GuestsHelper.TryAuthorizeGuest(session, authData, settings.PosSyncMode == PosSyncMode.Legacy);
+			}
 			return result.Success
 				? new AuthorizeResult(result.Guest.ToDto(GetReferrer(session, result.Guest)), result.CardTrack, result.CardNumber)
 				: new AuthorizeResult(null, null, null);
@@ -73,9 +79,11 @@ namespace Quarimex.Pos.Host
 				return;
 			if (!string.IsNullOrEmpty(number) && Repositories.MagnetCard.GetGuestIdsByNumber(session, number, false).Any(c => c.GuestId != guest.Id))
 				throw new JalneLioException($"Card number {number} belongs to another guest.", Resources.BindCardToPhoneFailedCardNumberExists);
-			if (!string.IsNullOrEmpty(track) && Repositories.MagnetCard.TryGetGuestIdByTrack(session, track, false) is { } owner && owner.GuestId != guest.Id)
-				throw new JalneLioException($"Card track {track} belongs to another guest.", Resources.BindCardToPhoneFailedCardTrackExists);
-			Repositories.MagnetCard.Add(session, new MagnetCard { Id = Guid.NewGuid(), Guest = guest, Track = track ?? number, Number = number });
+			var owner = Repositories.MagnetCard.TryGetGuestIdByTrack(session, track ?? number, false);
+			if (owner != null && owner.GuestId != guest.Id)
+				throw new JalneLioException($"Card track {track ?? number} belongs to another guest.", Resources.BindCardToPhoneFailedCardTrackExists);
+			if (owner == null)
+				Repositories.MagnetCard.Add(session, new MagnetCard { Id = Guid.NewGuid(), Guest = guest, Track = track ?? number, Number = number });
 		}
 
 		public UserWalletsResult GetUserWallets(UserWalletsRequest request) => CallTransactedWrapException(session =>
@@ -99,6 +107,7 @@ namespace Quarimex.Pos.Host
 			return new CertificateInfoResult
 			{
 				Number = certificate.Number,
+				GuestId = certificate.GuestId,
 				Balance = certificate.Balance + Repositories.Transaction.GetNotSentCertificateTransactionsSum(session, certificate),
 				IsActivated = certificate.IsActivated,
 				IsBlocked = certificate.IsBlocked,
@@ -143,8 +152,9 @@ namespace Quarimex.Pos.Host
 
 		private Guest Authorize(ISession session, AuthData authData)
 		{
-			var guest = GuestsHelper.AuthorizeGuest(session, authData, false,
-				session.GetSingleton<OrganizationSettings>().GuestsCheckinMode.HasFlag(GuestsCheckinMode.CreateGuestsOnServer), syncService).Guest;
+			var settings = session.GetSingleton<OrganizationSettings>();
+			var guest = GuestsHelper.AuthorizeGuest(session, authData, settings.PosSyncMode == PosSyncMode.Legacy,
+				settings.GuestsCheckinMode.HasFlag(GuestsCheckinMode.CreateGuestsOnServer), syncService).Guest;
 			return guest.IsDeleted ? throw new JalneLioException($"Guest {guest.Id} is deleted.", Resources.GuestIsDeleted) : guest;
 		}
 

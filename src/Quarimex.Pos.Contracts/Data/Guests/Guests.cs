@@ -69,6 +69,8 @@ namespace Quarimex.Pos.Contracts.Data.Guests
 		public bool IsExpired { get; set; }
 
 		public bool CanBeUsed { get; set; }
+
+		public Guid? GuestId { get; set; }
 	}
 
 	public class ActivateCertificateRequest
