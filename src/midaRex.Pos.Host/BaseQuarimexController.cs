@@ -114,7 +114,7 @@ namespace Quarimex.Pos.Host {
 		private static Exception CreateFaultException(string errorMessage, string mainFrontMessage, string frontMessage, Exception exception) =>
 			CreateFaultExceptionDefault(errorMessage, mainFrontMessage, frontMessage, exception);
 
-		private static WebFaultException<QuarimexServiceFault> CreateFaultExceptionDefault(string errorMessage, string mainFrontMessage, string frontMessage, Exception exception) {
+		private static Web.PosWebFaultException<QuarimexServiceFault> CreateFaultExceptionDefault(string errorMessage, string mainFrontMessage, string frontMessage, Exception exception) {
 			var fullFrontMessage = $"{(string.IsNullOrEmpty(frontMessage) ? string.Empty : Environment.NewLine)}{frontMessage ?? string.Empty}";
 			fullFrontMessage = string.IsNullOrWhiteSpace(fullFrontMessage) ? string.Empty : fullFrontMessage;
 			var communicationFault = new QuarimexServiceFault(errorMessage, mainFrontMessage + fullFrontMessage);
@@ -130,7 +130,7 @@ namespace Quarimex.Pos.Host {
 				code = System.Net.HttpStatusCode.BadRequest;
 			}
 
-			return new WebFaultException<QuarimexServiceFault>(communicationFault, code);
+			return new Web.PosWebFaultException<QuarimexServiceFault>(communicationFault, code);
 		}
 	}
 }

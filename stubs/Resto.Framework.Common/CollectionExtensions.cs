@@ -32,6 +32,9 @@ namespace Resto.Framework.Common
 
 		public static bool SafeAny<T>(this IEnumerable<T> items) => items != null && items.Any();
 
+		// the maker's ToHashSet takes null as empty (preferred over System.Linq's for arrays)
+		public static HashSet<T> ToHashSet<T>(this T[] items) => new HashSet<T>(items ?? Array.Empty<T>());
+
 		public static string AsString<T>(this IEnumerable<T> items) => items == null ? string.Empty : string.Join(", ", items);
 
 		public static TValue GetOrDefault<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) =>

@@ -34,7 +34,8 @@ namespace midaRex.Pos.Synchronization.Services
 			("programs", typeof(Program), new[] { ("wallets", typeof(Wallet)), ("campaigns", typeof(MarketingCampaign)) }),
 			("guests", typeof(Guest), new[] { ("cards", typeof(MagnetCard)), ("wallets", typeof(UserWallet)) }),
 			("certificates", typeof(Certificate), new (string, Type)[0]),
-			("coupons", typeof(Coupon), new (string, Type)[0])
+			("coupons", typeof(Coupon), new (string, Type)[0]),
+			("cardMasks", typeof(CardMask), new (string, Type)[0])
 		};
 
 		private readonly object syncLock = new object();
