@@ -152,6 +152,7 @@ programs:[{id:'#15',name:'O1',programType:'Combined',isActive:true,wallets:[{id:
 		[Theory]
 		[InlineData("O1-777", 8, "Several guests have the card number O1-777.")]
 		[InlineData("nobody", 7, "Guest is not found by card track/phone number/e-mail: nobody.")]
+		[InlineData("O1-NONE", 32, "Guest is not found by certificate number: O1-NONE.")]
 		public void CheckinRefusals(string credential, int scope, string message)
 		{
 			var reply = Checkin(Guid.NewGuid(), credential, scope);

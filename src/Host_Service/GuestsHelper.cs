@@ -97,7 +97,7 @@ namespace Quarimex.Pos.Host
                     return new AuthGuestResult(Repositories.Guest.GetById(session, certificate.GuestId.Value), authData.Credential,
                        AuthType.ByCertificateNumber);
                 }
-                errorReasons.Add(Resources.ByUserFindFaceId);
+                errorReasons.Add(Resources.ByCertificateNumber);
             }
 
             if (searchByPhoneIgnoreScope || authData.SearchScope.HasFlag(UserSearchScope.ByPhoneNumber))
