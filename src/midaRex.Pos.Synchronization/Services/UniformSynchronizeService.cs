@@ -35,7 +35,8 @@ namespace midaRex.Pos.Synchronization.Services
 			("campaignWalletBindings", typeof(MarketingCampaignToWalletBinding), new (string, Type)[0]),
 			("guests", typeof(Guest), new[] { ("cards", typeof(MagnetCard)), ("wallets", typeof(UserWallet)) }),
 			("certificates", typeof(Certificate), new (string, Type)[0]),
-			("coupons", typeof(Coupon), new (string, Type)[0])
+			("coupons", typeof(Coupon), new (string, Type)[0]),
+			("cardMasks", typeof(CardMask), new (string, Type)[0])
 		};
 
 		private readonly object syncLock = new object();
