@@ -78,6 +78,8 @@ namespace Quarimex.Pos.Tests
 		public string LogText()
 		{
 			var log = Path.Combine(DataFolder, "Logs", "LoyaltyPos.log");
+			if (!File.Exists(log))
+				return "(no log yet)";
 			using (var stream = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 				return new StreamReader(stream).ReadToEnd();
 		}
