@@ -19,7 +19,7 @@ namespace Quarimex.Pos.Tests
 		// Guest #1 (wallet of 40 in program #15, certificate, card behind mask #14), two guests with one card number,
 		// coupons #10-#13 of series #9; campaigns on products O1-P/O1-Q: #21 payment (50%), #22 coupon series -> 10 off,
 		// #23 manual condition #33 -> 7% off, #24 manual condition #34 and order sum >= 100000 -> 50% off.
-		private const string Data = @"{guests:[{id:'#1',name:'Olga',phone:'+79005550001',email:'olga@o1.test',
+		private const string Data = @"{guests:[{id:'#1',name:'Olga',phone:'+79005550101',email:'olga@o1.test',
 cards:[{id:'#4',track:'5550001234',number:'O1-500'}],wallets:[{id:'#7',walletId:'#16',balance:40}]},
 {id:'#2',cards:[{id:'#5',track:'O1-T2',number:'O1-777'}]},{id:'#3',cards:[{id:'#6',track:'O1-T3',number:'O1-777'}]}],
 certificates:[{id:'#8',number:'O1-CERT',certificateType:'Series',balance:50,activationDate:'2024-02-01',mainServerGuestId:'#1'}],
@@ -123,7 +123,7 @@ programs:[{id:'#15',name:'O1',programType:'Combined',isActive:true,wallets:[{id:
 		}
 
 		[Theory]
-		[InlineData("8 (900) 555-00-01", 1)]
+		[InlineData("8 (900) 555-01-01", 1)]
 		[InlineData("olga@o1.test", 4)]
 		[InlineData("5550001234", 2)]
 		[InlineData(";5550001234=9999", 2)]
