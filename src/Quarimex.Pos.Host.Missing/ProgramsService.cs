@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using jalneLio.Common;
 using jalneLio.Common.Hibernate.DAL;
 using jalneLio.Common.Logging;
 using midaRex.Pos.Common.Services;
@@ -39,7 +40,8 @@ namespace Quarimex.Pos.Host
 						IsSendSms = dto.IsSendSms,
 						ServiceFrom = dto.ServiceFrom,
 						ServiceTo = dto.ServiceTo,
-						ExternalRevision = request.Revision
+						ExternalRevision = request.Revision,
+						ExternalSavedOn = SystemTime.Now
 					};
 					Repositories.Program.Add(session, program);
 
