@@ -31,6 +31,7 @@ namespace midaRex.Pos.Synchronization.Services
 		{
 			("apiClients", typeof(ApiClient), new (string, Type)[0]),
 			("categories", typeof(GuestCategory), new (string, Type)[0]),
+			("comboCategories", typeof(ComboCategory), new (string, Type)[0]),
 			("programs", typeof(Program), new[] { ("wallets", typeof(Wallet)), ("campaigns", typeof(MarketingCampaign)) }),
 			("guests", typeof(Guest), new[] { ("cards", typeof(MagnetCard)), ("wallets", typeof(UserWallet)) }),
 			("certificates", typeof(Certificate), new (string, Type)[0]),
