@@ -57,6 +57,7 @@ namespace Quarimex.Pos.Tests
 			}
 			Assert.Equal(HttpStatusCode.OK, Post("api/v1/posConfiguration/updateSettings",
 				new { login = Login, password = Password, mainServerHost = "localhost", bizPortToSync = MainServerPort }).Status);
+			Assert.Equal(HttpStatusCode.OK, Post("api/v1/posConfiguration/forceSynchronize", new { }).Status);
 		}
 
 		public string Root { get; }
