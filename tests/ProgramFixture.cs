@@ -51,7 +51,8 @@ namespace Quarimex.Pos.Tests
 
 			for (var i = 0; Call(HttpMethod.Get, "api/v1/posConfiguration/ping").Status != HttpStatusCode.OK; i++)
 			{
-				Assert.False(process.HasExited || i > 240, "the program did not start; see " + LogText());
+				if (process.HasExited || i > 240)
+					Assert.Fail("the program did not start; see " + LogText());
 				Thread.Sleep(500);
 			}
 			Assert.Equal(HttpStatusCode.OK, Post("api/v1/posConfiguration/updateSettings",

@@ -8,6 +8,7 @@ using Quarimex.Pos.Domain;
 using Quarimex.Pos.Domain.BO;
 using Quarimex.Pos.Domain.BO.Monitoring;
 using Quarimex.Pos.Host.Properties;
+using Quarimex.Pos.Host.Web;
 using midaRex.Pos.Synchronization.Services;
 using jalneLio.Common;
 using jalneLio.Common.Exceptions;
@@ -114,7 +115,7 @@ namespace Quarimex.Pos.Host {
 		private static Exception CreateFaultException(string errorMessage, string mainFrontMessage, string frontMessage, Exception exception) =>
 			CreateFaultExceptionDefault(errorMessage, mainFrontMessage, frontMessage, exception);
 
-		private static WebFaultException<QuarimexServiceFault> CreateFaultExceptionDefault(string errorMessage, string mainFrontMessage, string frontMessage, Exception exception) {
+		private static PosWebFaultException<QuarimexServiceFault> CreateFaultExceptionDefault(string errorMessage, string mainFrontMessage, string frontMessage, Exception exception) {
 			var fullFrontMessage = $"{(string.IsNullOrEmpty(frontMessage) ? string.Empty : Environment.NewLine)}{frontMessage ?? string.Empty}";
 			fullFrontMessage = string.IsNullOrWhiteSpace(fullFrontMessage) ? string.Empty : fullFrontMessage;
 			var communicationFault = new QuarimexServiceFault(errorMessage, mainFrontMessage + fullFrontMessage);
@@ -130,7 +131,7 @@ namespace Quarimex.Pos.Host {
 				code = System.Net.HttpStatusCode.BadRequest;
 			}
 
-			return new WebFaultException<QuarimexServiceFault>(communicationFault, code);
+			return new PosWebFaultException<QuarimexServiceFault>(communicationFault, code);
 		}
 	}
 }
