@@ -296,8 +296,9 @@ namespace Quarimex.Pos.Tests
 		public void CleanupDeletedCouponsRemovesThemInBatches()
 		{
 			JobsProgram.WaitFor(() => program.LogText().Contains("501 coupon(s) has been physically deleted"), "deleted coupons removed");
+			program.EditMainData(d => d["coupons"] = new JArray(d["coupons"].Where(c => c["isDeleted"] == null)));
 
-			Assert.Equal(0, program.Count("select count(*) from Coupon where IsDeleted = 1"));
+			JobsProgram.WaitFor(() => program.Count("select count(*) from Coupon where IsDeleted = 1") == 0, "no deleted coupons synchronized again");
 			Assert.Equal(1, program.Count("select count(*) from Coupon where Number = 'WELCOME-1'"));
 		}
 
