@@ -22,6 +22,8 @@ namespace jalneLio.Common.Win
 			var stopRequested = new ManualResetEventSlim();
 			WatchStopSignals(stopRequested);
 			service.RunInConsole(stopRequested);
+			// the service has stopped: end here rather than let the runtime abort the web host's stopping threads (exit code 1 under Mono)
+			Environment.Exit(0);
 		}
 
 		private static void WatchStopSignals(ManualResetEventSlim stopRequested)
