@@ -111,10 +111,7 @@ namespace Quarimex.Pos.Tests
 			for (var i = 0; i < 501; i++)
 				((JArray)data["coupons"]).Add(JObject.FromObject(new { id = Guid.NewGuid(), number = "GONE-" + i, series = new { id = Guid.NewGuid() }, isDeleted = true }));
 			File.WriteAllText(MainServerData, data.ToString());
-			var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
+			var port = ProgramFixture.FreePort();
 			MainServer = new MainServerHost(port, MainServerData);
 			MainServer.Start();
 
@@ -153,18 +150,9 @@ namespace Quarimex.Pos.Tests
 			Assert.False(Process.HasExited, "the program ended while starting");
 		}
 
-		public int HostReadyCount() => File.Exists(Path.Combine(Logs, "LoyaltyPos.log")) ? Regex.Matches(LogText(), "host ready").Count : 0;
+		public int HostReadyCount() => Regex.Matches(LogText(), "host ready").Count;
 
-		public static Process Run(string root)
-		{
-			var exe = Path.Combine(ProgramFixture.SourceRoot, "src", "bin", "Debug", "net48", "Quarimex.Pos.Host.exe");
-			var start = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-			start.EnvironmentVariables["XDG_DATA_HOME"] = root;
-			var process = Process.Start(start);
-			process.BeginOutputReadLine();
-			process.BeginErrorReadLine();
-			return process;
-		}
+		public static Process Run(string root) => ProgramFixture.Run(ProgramFixture.Exe, root);
 
 		public static HttpStatusCode Status(string path)
 		{
@@ -196,11 +184,7 @@ namespace Quarimex.Pos.Tests
 			return Process.ExitCode;
 		}
 
-		public string LogText()
-		{
-			using (var stream = new FileStream(Path.Combine(Logs, "LoyaltyPos.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-				return new StreamReader(stream).ReadToEnd();
-		}
+		public string LogText() => ProgramFixture.ReadLog(DataFolder);
 
 		public long Count(string sql)
 		{
@@ -231,12 +215,7 @@ namespace Quarimex.Pos.Tests
 
 		public void Dispose()
 		{
-			if (!Process.HasExited)
-			{
-				Process.Start("kill", $"-TERM {Process.Id}").WaitForExit();
-				if (!Process.WaitForExit(30000))
-					Process.Kill();
-			}
+			ProgramFixture.Stop(Process);
 			MainServer.Dispose();
 			try
 			{

@@ -40,14 +40,7 @@ namespace Quarimex.Pos.Tests
 			MainServer = new MainServerHost(MainServerPort, MainServerData);
 			MainServer.Start();
 
-			var exe = Path.Combine(SourceRoot, "src", "bin", "Debug", "net48", "Quarimex.Pos.Host.exe");
-			var start = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-			start.EnvironmentVariables["XDG_DATA_HOME"] = Root;
-			process = Process.Start(start);
-			process.OutputDataReceived += (_, e) => { };
-			process.ErrorDataReceived += (_, e) => { };
-			process.BeginOutputReadLine();
-			process.BeginErrorReadLine();
+			process = Run(Exe, Root);
 
 			for (var i = 0; Call(HttpMethod.Get, "api/v1/posConfiguration/ping").Status != HttpStatusCode.OK; i++)
 			{
@@ -77,13 +70,39 @@ namespace Quarimex.Pos.Tests
 			}
 		}
 
-		public string LogText()
+		public static string Exe => Path.Combine(SourceRoot, "src", "bin", "Debug", "net48", "Quarimex.Pos.Host.exe");
+
+		public string LogText() => ReadLog(DataFolder);
+
+		// the program's log in a data folder ("" until it is written); the program keeps it open
+		public static string ReadLog(string dataFolder)
 		{
-			var log = Path.Combine(DataFolder, "Logs", "LoyaltyPos.log");
+			var log = Path.Combine(dataFolder, "Logs", "LoyaltyPos.log");
 			if (!File.Exists(log))
 				return string.Empty;
 			using (var stream = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 				return new StreamReader(stream).ReadToEnd();
+		}
+
+		// starts the program as the README does, with its data under root (XDG_DATA_HOME)
+		public static Process Run(string exe, string root)
+		{
+			var start = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+			start.EnvironmentVariables["XDG_DATA_HOME"] = root;
+			var process = Process.Start(start);
+			process.BeginOutputReadLine();
+			process.BeginErrorReadLine();
+			return process;
+		}
+
+		// SIGTERM as a user would stop it; killed when it doesn't end in 30 s
+		public static void Stop(Process process)
+		{
+			if (process == null || process.HasExited)
+				return;
+			Process.Start("kill", "-TERM " + process.Id).WaitForExit();
+			if (!process.WaitForExit(30000))
+				process.Kill();
 		}
 
 		public string Token(string login = Login, string password = Password) =>
@@ -91,7 +110,9 @@ namespace Quarimex.Pos.Tests
 
 		public Reply Post(string path, object body, string token = null) => Call(HttpMethod.Post, path, body, token);
 
-		public Reply Call(HttpMethod method, string path, object body = null, string token = null)
+		public Reply Call(HttpMethod method, string path, object body = null, string token = null) => Send(method, path, body, token);
+
+		public static Reply Send(HttpMethod method, string path, object body = null, string token = null)
 		{
 			var request = new HttpRequestMessage(method, path);
 			if (body != null)
@@ -114,12 +135,7 @@ namespace Quarimex.Pos.Tests
 
 		public void Dispose()
 		{
-			if (!process.HasExited)
-			{
-				Process.Start("kill", "-TERM " + process.Id).WaitForExit();
-				if (!process.WaitForExit(30000))
-					process.Kill();
-			}
+			Stop(process);
 			MainServer.Dispose();
 			try
 			{
@@ -130,7 +146,7 @@ namespace Quarimex.Pos.Tests
 			}
 		}
 
-		private static int FreePort()
+		public static int FreePort()
 		{
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();

@@ -4,10 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Text;
 using System.Threading;
 using MainServer;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -148,7 +146,6 @@ namespace Quarimex.Pos.Tests
 	// copy of the program's folder with its own Quarimex.Pos.Host.exe.config, started standalone, then connected.
 	public class OwnConfigurationTests : IDisposable
 	{
-		private static readonly HttpClient Http = new HttpClient { BaseAddress = new Uri("http://localhost:7001/"), Timeout = TimeSpan.FromMinutes(2) };
 		private readonly string root = Path.Combine(Path.GetTempPath(), "pos-own-" + Guid.NewGuid().ToString("N"));
 		private Process process;
 		private MainServerHost main;
@@ -238,28 +235,13 @@ namespace Quarimex.Pos.Tests
 				"<add key=\"StandaloneCurrencyIsoName\" value=\"USD\" /><add key=\"synchronizeJob.schedule\" value=\"\" />" +
 				"<add key=\"getServerCommandsJob.schedule\" value=\"0/1 * * * * ?\" /><add key=\"monitoringJob.schedule\" value=\"0/1 * * * * ?\" />" +
 				"</overridableAppSettings></configuration>");
-			var start = new ProcessStartInfo("mono", "\"" + Path.Combine(root, "bin", "Quarimex.Pos.Host.exe") + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
-			start.EnvironmentVariables["XDG_DATA_HOME"] = root;
-			process = Process.Start(start);
-			process.OutputDataReceived += (_, e) => { };
-			process.BeginOutputReadLine();
+			process = ProgramFixture.Run(Path.Combine(root, "bin", "Quarimex.Pos.Host.exe"), root);
 			Until(() => !process.HasExited && Call(HttpMethod.Get, "api/v1/posConfiguration/ping").Status == HttpStatusCode.OK);
 		}
 
-		private void Stop()
-		{
-			if (process == null || process.HasExited)
-				return;
-			Process.Start("kill", "-TERM " + process.Id).WaitForExit();
-			if (!process.WaitForExit(30000))
-				process.Kill();
-		}
+		private void Stop() => ProgramFixture.Stop(process);
 
-		private string Log()
-		{
-			using (var stream = new FileStream(Path.Combine(Data, "Logs", "LoyaltyPos.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-				return new StreamReader(stream).ReadToEnd();
-		}
+		private string Log() => ProgramFixture.ReadLog(Data);
 
 		private static void Until(Func<bool> condition)
 		{
@@ -270,20 +252,7 @@ namespace Quarimex.Pos.Tests
 			}
 		}
 
-		private static Reply Call(HttpMethod method, string path, object body = null)
-		{
-			var request = new HttpRequestMessage(method, path);
-			if (body != null)
-				request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-			try
-			{
-				using (var response = Http.SendAsync(request).Result)
-					return new Reply(response.StatusCode, response.Content.ReadAsStringAsync().Result, response);
-			}
-			catch (AggregateException)
-			{
-				return new Reply(0, null, null);
-			}
-		}
+		private static Reply Call(HttpMethod method, string path, object body = null) => ProgramFixture.Send(method, path, body);
+
 	}
 }
