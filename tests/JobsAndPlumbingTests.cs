@@ -321,7 +321,7 @@ namespace Quarimex.Pos.Tests
 		}
 
 		[Fact]
-		public void RestartCommandEndsTheProcessThatStartsAgainOnItsData()
+		public void RestartCommandEndsTheProcessAndTheProgramComesBackOnItsData()
 		{
 			Assert.True(program.SawStartingUp, "no 503 while the database was created");
 			var started = program.HostReadyCount();
@@ -329,8 +329,9 @@ namespace Quarimex.Pos.Tests
 
 			Assert.True(program.Process.WaitForExit(60000));
 			Assert.Equal(0, program.Process.ExitCode);
+			JobsProgram.WaitFor(() => program.HostReadyCount() > started && JobsProgram.Status("api/v1/posConfiguration/ping") == HttpStatusCode.OK, "the program to come back", 60);
+			Assert.True(ProgramFixture.StopCameBack(program.LogText()), "the program that came back did not stop");
 			program.Start();
-			Assert.Equal(started + 1, program.HostReadyCount());
 		}
 
 		[Fact]

@@ -1,10 +1,12 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using MainServer;
 using Newtonsoft.Json;
@@ -103,6 +105,16 @@ namespace Quarimex.Pos.Tests
 			Process.Start("kill", "-TERM " + process.Id).WaitForExit();
 			if (!process.WaitForExit(30000))
 				process.Kill();
+		}
+
+		// SIGTERM, by the id that the program's log names, to the process that a restart started; true once it has ended
+		public static bool StopCameBack(string log)
+		{
+			var id = Regex.Matches(log, @"process (\d+) starts the program again").Cast<Match>().Last().Groups[1].Value;
+			Process.Start("kill", "-TERM " + id).WaitForExit();
+			for (var i = 0; i < 300 && Directory.Exists("/proc/" + id); i++)
+				Thread.Sleep(100);
+			return !Directory.Exists("/proc/" + id);
 		}
 
 		public string Token(string login = Login, string password = Password) =>

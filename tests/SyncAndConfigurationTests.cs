@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading;
 using MainServer;
 using Newtonsoft.Json.Linq;
@@ -204,7 +205,7 @@ namespace Quarimex.Pos.Tests
 			Assert.Equal("Ok", Call(HttpMethod.Get, "api/v1/posConfiguration/ping").Json.Value<string>("state"));
 			Assert.Contains("Synchronization with the main server failed", Log());
 
-			// commands through the commands job: clean the database, then restart (the process ends)
+			// commands through the commands job: clean the database, then restart (the process ends, the program comes back)
 			var data = JObject.Parse(File.ReadAllText(mainData));
 			data["commands"] = JArray.Parse("[{id:'95000000-0000-0000-0000-000000000001',type:'CleanDatabase'},{id:'95000000-0000-0000-0000-000000000002',type:'Restart'}]");
 			File.WriteAllText(mainData, data.ToString());
@@ -213,6 +214,8 @@ namespace Quarimex.Pos.Tests
 			Assert.True(process.WaitForExit(60000), "no restart");
 			Assert.Equal(new[] { true, true, true }, main.Received()["commandAnswers"].Select(a => a.Value<bool>("success")));
 			Assert.Contains("Recreating database", Log());
+			Until(() => Regex.Matches(Log(), "host ready").Count == 3 && Call(HttpMethod.Get, "api/v1/posConfiguration/ping").Status == HttpStatusCode.OK);
+			Assert.True(ProgramFixture.StopCameBack(Log()), "the program that came back did not stop");
 		}
 
 		public void Dispose()
