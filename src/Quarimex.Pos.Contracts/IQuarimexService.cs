@@ -56,12 +56,6 @@ namespace Quarimex.Pos.Contracts
 
 		void PostFrontMonitoringData(PostFrontMonitoringDataRequest request);
 
-		SaveProgramsResponse SaveExternalPrograms(SaveProgramsRequest request);
-
-		DeleteProgramsResponse DeleteAllExternalPrograms(DeleteProgramsRequest request);
-
-		GetProgramsMaxRevisionResponse GetExternalProgramsMaxRevision(GetProgramsMaxRevisionRequest request);
-
 		ValidateCouponsResult ValidateCoupons(ValidateCouponsRequest request);
 
 		GetRefillSumResponse GetRefillSum(GetRefillSumRequest request);

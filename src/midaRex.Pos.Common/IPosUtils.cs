@@ -9,8 +9,6 @@ namespace midaRex.Pos.Common
 
 	public interface IDatabaseCleaner
 	{
-		object SharedCleanDbLock { get; }
-
 		void CleanDb(DbInitializer dbInitializer, DatabaseBackupMode backupMode = DatabaseBackupMode.Final);
 	}
 }

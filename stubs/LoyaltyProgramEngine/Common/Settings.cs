@@ -107,6 +107,8 @@ namespace LoyaltyProgramEngine.Common
 		public decimal? MaxSum { get; set; }
 		public int? MaxCount { get; set; }
 		public string SmsTemplate { get; set; }
+		public bool NeedGuestVerification { get; set; }
+		public bool AllowMinusBalance { get; set; }
 	}
 
 	public class ChangeGuestCategoryActionSettings

@@ -38,12 +38,7 @@ namespace LoyaltyProgramEngine.Context
 			Action<string> logFailedPayment,
 			bool isLoyaltyTraceEnabled)
 		{
-			MagnetCardOperator = magnetCardOperator;
 			WalletOperator = walletOperator;
-			TransactionsOperator = transactionsOperator;
-			GuestCounterOperator = guestCounterOperator;
-			GuestLoyaltyCounterOperator = guestLoyaltyCounterOperator;
-			UserWalletCounterOperator = userWalletCounterOperator;
 			ActivatedManualConditions = activatedManualConditions ?? new HashSet<Guid>();
 			Organization = organization;
 			Order = order;
@@ -53,25 +48,18 @@ namespace LoyaltyProgramEngine.Context
 			TraceLog = traceLog;
 			Coupons = coupons ?? new HashSet<Coupon>();
 			Guest = guest;
-			Delivery = delivery;
 			ApplicableMarketingCampaignIds = applicableMarketingCampaignIds ?? new HashSet<Guid>();
 			ChequeGenerationMode = chequeGenerationMode;
 			DiscountsMode = discountsMode;
 			GetOfflineStatus = getOfflineStatus;
 			Certificate = certificate;
-			Referrer = referrer;
 			PrintService = printService;
 			LogFailedPayment = logFailedPayment ?? (_ => { });
 			IsLoyaltyTraceEnabled = isLoyaltyTraceEnabled;
 			OrderItems = order.Items.SelectMany(LoyaltyOrderItem.Split).ToList();
 		}
 
-		public IMagnetCardOperator MagnetCardOperator { get; }
 		public IWalletOperator WalletOperator { get; }
-		public ITransactionsOperator TransactionsOperator { get; }
-		public ICounterOperator<CounterMetric, decimal> GuestCounterOperator { get; }
-		public ICounterOperator<Guid, decimal> GuestLoyaltyCounterOperator { get; }
-		public ICounterOperator<CounterMetric, decimal> UserWalletCounterOperator { get; }
 		public ISet<Guid> ActivatedManualConditions { get; }
 		public Organization Organization { get; }
 		public Order Order { get; }
@@ -81,13 +69,11 @@ namespace LoyaltyProgramEngine.Context
 		public ILog TraceLog { get; }
 		public ISet<Coupon> Coupons { get; }
 		public Guest Guest { get; }
-		public Delivery Delivery { get; }
 		public ISet<Guid> ApplicableMarketingCampaignIds { get; }
 		public ChequeGenerationMode ChequeGenerationMode { get; }
 		public DiscountsMode DiscountsMode { get; }
 		public Func<OfflineStatus> GetOfflineStatus { get; }
 		public Certificate Certificate { get; }
-		public Guest Referrer { get; }
 		public ILoyaltyEnginePrintService PrintService { get; }
 		public Action<string> LogFailedPayment { get; }
 		public bool IsLoyaltyTraceEnabled { get; }

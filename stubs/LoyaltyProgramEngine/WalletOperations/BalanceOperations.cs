@@ -22,20 +22,23 @@ namespace LoyaltyProgramEngine.WalletOperations
 
 	public class PaymentFromBalanceInfo : IPaymentFromBalanceInfo
 	{
-		public PaymentFromBalanceInfo(Guid marketingCampaignId, IPaymentBalanceInfo balanceInfo, PaymentLimit paymentLimit, bool isOffline, bool sendCustomSms)
+		public PaymentFromBalanceInfo(Guid marketingCampaignId, IPaymentBalanceInfo balanceInfo, PaymentLimit paymentLimit, bool isOffline, bool sendCustomSms,
+			bool needGuestVerification, bool allowMinusBalance)
 		{
 			MarketingCampaignId = marketingCampaignId;
 			BalanceInfo = balanceInfo;
 			PaymentLimit = paymentLimit;
 			IsOffline = isOffline;
 			SendCustomSms = sendCustomSms;
+			NeedGuestVerification = needGuestVerification;
+			AllowMinusBalance = allowMinusBalance;
 		}
 
 		public Guid MarketingCampaignId { get; }
 		public IPaymentBalanceInfo BalanceInfo { get; }
 		public PaymentLimit PaymentLimit { get; }
-		public bool NeedGuestVerification => false;
-		public bool AllowMinusBalance => false;
+		public bool NeedGuestVerification { get; }
+		public bool AllowMinusBalance { get; }
 		public bool IsOffline { get; }
 		public bool SendCustomSms { get; }
 	}

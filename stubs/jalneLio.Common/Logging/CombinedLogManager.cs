@@ -30,7 +30,6 @@ namespace jalneLio.Common.Logging
 
 			public CombinedLog(ILog[] logs) => this.logs = logs;
 
-			public bool IsDebugEnabled => logs.Any(l => l.IsDebugEnabled);
 			public void Debug(object message, Exception exception = null) => Array.ForEach(logs, l => l.Debug(message, exception));
 			public void Info(object message, Exception exception = null) => Array.ForEach(logs, l => l.Info(message, exception));
 			public void Warn(object message, Exception exception = null) => Array.ForEach(logs, l => l.Warn(message, exception));

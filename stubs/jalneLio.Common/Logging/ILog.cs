@@ -5,7 +5,6 @@ namespace jalneLio.Common.Logging
 {
 	public interface ILog
 	{
-		bool IsDebugEnabled { get; }
 		void Debug(object message, Exception exception = null);
 		void Info(object message, Exception exception = null);
 		void Warn(object message, Exception exception = null);

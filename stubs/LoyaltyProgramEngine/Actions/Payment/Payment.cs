@@ -44,7 +44,7 @@ namespace LoyaltyProgramEngine.Actions.Payment
 			if (isInteger)
 			{
 				count = maskItems.Count;
-				if (!overdraft)
+				if (!overdraft && !settings.AllowMinusBalance)
 					count = Math.Min(count, (int)decimal.Floor(Math.Max(balance.Balance, 0)));
 				if (settings.MaxCount.HasValue)
 					count = Math.Min(count, settings.MaxCount.Value);
@@ -55,14 +55,14 @@ namespace LoyaltyProgramEngine.Actions.Payment
 				sum = DiscountCalculator.Floor(maskItems.Sum(u => u.SumToPay) * settings.MaxPercent / 100, calculation.MinimumDenomination);
 				if (settings.MaxSum.HasValue)
 					sum = Math.Min(sum, settings.MaxSum.Value);
-				if (!overdraft)
+				if (!overdraft && !settings.AllowMinusBalance)
 					sum = Math.Min(sum, balance.Balance);
 			}
 			if (sum <= 0)
 				return;
 
 			var payment = new PaymentFromBalanceInfo(campaign.Id, balance, new PaymentLimit(sum, count, isInteger, maskItems), overdraft,
-				!string.IsNullOrEmpty(settings.SmsTemplate));
+				!string.IsNullOrEmpty(settings.SmsTemplate), settings.NeedGuestVerification, settings.AllowMinusBalance);
 			calculation.Result.Payments.Add(payment);
 			calculation.Result.BalanceOperations.Add(payment);
 			var userWalletId = balance.BalanceSourceType == BalanceSourceType.UserWallet ? balance.Id : (Guid?)null;

@@ -16,7 +16,6 @@ namespace jalneLio.Common.Logging.Log4Net
 
 			public Log4NetLog(log4net.ILog log) => this.log = log;
 
-			public bool IsDebugEnabled => log.IsDebugEnabled;
 			public void Debug(object message, Exception exception = null) => log.Debug(message, exception);
 			public void Info(object message, Exception exception = null) => log.Info(message, exception);
 			public void Warn(object message, Exception exception = null) => log.Warn(message, exception);

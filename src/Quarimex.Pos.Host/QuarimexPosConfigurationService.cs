@@ -1,5 +1,4 @@
 using System;
-using System.Threading.Tasks;
 using jalneLio.Common.Hibernate;
 using jalneLio.Common.Hibernate.DAL;
 using jalneLio.Common.Logging;
@@ -59,9 +58,7 @@ namespace Quarimex.Pos.Host
 			{
 				Log.Warn("Main server changed, POS restart requested");
 				PosRestartRequested?.Invoke(this, EventArgs.Empty);
-				return;
 			}
-			Task.Run(() => synchronizeService.Synchronize(false));
 		}
 
 		public PingResult Ping()

@@ -27,7 +27,7 @@ namespace Quarimex.Pos.Host.DI.Modules
 			builder.RegisterType<DbVersionRepository>().As<IDbVersionRepository>();
 			builder.RegisterType<IndexDefragmentationWorker>().As<IIndexDefragmentationWorker>();
 			builder.RegisterType<PosUtils>().As<IPosUtils>();
-			builder.RegisterType<OfflineStatusChecker>().SingleInstanceForMainScope().AsSelf().As<IOfflineStatusChecker>();
+			builder.RegisterType<OfflineStatusChecker>().SingleInstanceForMainScope().AsSelf();
 			builder.RegisterType<LoyaltyEnginePrintService>().SingleInstanceForMainScope().As<ILoyaltyEnginePrintService>();
 			builder.Register(c => new QuarimexPosLoyaltyService(c.Resolve<ILoyaltyEnginePrintService>(), isLoyaltyTraceEnabled)).SingleInstanceForMainScope().AsSelf();
 			builder.Register(c => new QuarimexPosController(
@@ -41,12 +41,9 @@ namespace Quarimex.Pos.Host.DI.Modules
 					c.Resolve<PosMonitoringService>(),
 					c.Resolve<IExecTimeMetricService>(),
 					isLoyaltyTraceEnabled))
-				.SingleInstanceForMainScope().AsSelf().As<IQuarimexPosService>();
+				.SingleInstanceForMainScope().As<IQuarimexPosService>();
 			builder.RegisterType<QuarimexGuestService>().SingleInstanceForMainScope().As<IQuarimexGuestService>();
 			builder.RegisterType<ProgramsService>().SingleInstanceForMainScope().As<IProgramsService>();
-			builder.RegisterType<QuarimexService>().As<IQuarimexService>();
-			builder.RegisterType<QuarimexPosGuestsController>().AsSelf();
-			builder.RegisterType<QuarimexPosConfigurationController>().AsSelf();
 			builder.RegisterType<QuarimexPosConfigurationService>().SingleInstanceForMainScope().AsSelf();
 
 			builder.RegisterType<UniformSynchronizeService>().SingleInstanceForMainScope().AsSelf();
