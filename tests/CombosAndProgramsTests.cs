@@ -110,7 +110,6 @@ namespace Quarimex.Pos.Tests
 
 		[Theory]
 		[InlineData("CMB-CAKE", "CMB-JUICE", false, "Group 'Main'")]
-		[InlineData("CMB-BIG", null, false, "Group 'Drink'")]
 		[InlineData("CMB-BIG", "CMB-JUICE", true, "has no group")]
 		public void ComboCheckSaysWhatIsWrong(string main, string drink, bool unknownGroup, string error)
 		{

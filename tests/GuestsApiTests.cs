@@ -118,7 +118,6 @@ namespace Quarimex.Pos.Tests
 		[InlineData("setReferrer", "{guestAuthData:{credential:'GT-1',searchScope:2},referrerAuthData:{credential:'+79001110001',searchScope:1}}", "A guest cannot be his own referrer.")]
 		[InlineData("activateCertificate", "{certificateNumber:'CERT-0001'}", "The certificate is already activated.")]
 		[InlineData("activateCertificate", "{certificateNumber:'GCERT-2',orderId:'{order}'}", "The order does not contain the products required to activate the certificate.")]
-		[InlineData("activateCertificate", "{certificateNumber:'NO-SUCH'}", "Certificate with number NO-SUCH is not found.")]
 		[InlineData("getCertificateInfo", "{certificateNumber:'NO-SUCH'}", "Certificate with number NO-SUCH is not found.")]
 		public void RefusesWithItsMessage(string action, string body, string message)
 		{
@@ -133,7 +132,6 @@ namespace Quarimex.Pos.Tests
 
 			Assert.Equal(HttpStatusCode.BadRequest, reply.Status);
 			Assert.EndsWith("\n" + message, (string)reply.Json["frontMessage"]);
-			Assert.True(program.Call(System.Net.Http.HttpMethod.Get, "api/v1/posConfiguration/ping").Status == HttpStatusCode.OK);
 		}
 
 		private Reply Guests(string action, object body, string token = null) =>

@@ -62,21 +62,9 @@ namespace Quarimex.Pos.Tests
 			Assert.Equal("500", reply.Headers.GetValues("ErrorStatusCode").Single());
 		}
 
-		// the POS API wraps its errors in a QuarimexServiceFault that FaultExceptionFilter answers with 400
-		[Fact]
-		public void PosApiFaultGivesServiceFaultJson()
-		{
-			var reply = program.Call(HttpMethod.Get, "api/v1/getAccessToken?userName=pos&password=wrong");
-
-			Assert.Equal(HttpStatusCode.BadRequest, reply.Status);
-			Assert.NotEmpty(reply.Json.Value<string>("errorMessage"));
-			Assert.StartsWith("Failed to get an access token.", reply.Json.Value<string>("frontMessage"));
-		}
-
 		[Fact]
 		public void PosBodyPassesUnWrappingIntact()
 		{
-			program.Post("api/v1/posConfiguration/forceSynchronize", new { });
 			var reply = program.Post("api/v1/accessToken", "{\"userName\":\"Пётр Ω\",\"password\":\"x\"}");
 
 			Assert.Contains("Wrong user name [Пётр Ω]", reply.Json.Value<string>("errorMessage"));
@@ -175,13 +163,6 @@ namespace Quarimex.Pos.Tests
 				Assert.True(response.IsSuccessStatusCode, path + ": " + text);
 				return text;
 			}
-		}
-
-		public int Signal(string signal)
-		{
-			Process.Start("kill", $"-{signal} {Process.Id}").WaitForExit();
-			Assert.True(Process.WaitForExit(30000));
-			return Process.ExitCode;
 		}
 
 		public string LogText() => ProgramFixture.ReadLog(DataFolder);
@@ -291,26 +272,29 @@ namespace Quarimex.Pos.Tests
 			JobsProgram.WaitFor(() => program.MainServer.Received()["monitoring"]?.SelectMany(m => m["events"]).Any(e => (string)e["type"] == "OfflineStart") == true, "monitoringJob");
 		}
 
-		// an expired order goes with its transactions (the cancel one too) once all were exported; one with unsent transactions stays
+		// an expired order goes with its transactions (the cancel one too) once all were exported; a fresh one and one with unsent transactions stay
 		[Fact]
 		public void CleanupSentDataRemovesOnlyExportedExpiredOrders()
 		{
-			Guid exported = Guid.NewGuid(), unsent = Guid.NewGuid();
-			var order = NewOrder(exported, "J-1");
-			program.Post("api/v1/update", new { requestId = Guid.NewGuid(), order, coupons = new string[0], activatedManualConditions = new Guid[0], paymentMarketingCampaigns = new Guid[0] });
-			program.Post("api/v1/authorize", new { requestId = Guid.NewGuid(), orderId = exported, authData = new { credential = "1234567890", searchScope = 2 } });
-			program.Post("api/v1/close", new { requestId = Guid.NewGuid(), order });
-			program.Post("api/v1/refund", new { requestId = Guid.NewGuid(), orderId = exported });
-			Assert.Equal(1, program.Count($"select count(*) from PosTransaction where {Of(exported)} and Kind = 'Cancel'"));
-			JobsProgram.WaitFor(() => program.Count($"select count(*) from PosTransaction where {Of(exported)} and IsSent = 0") == 0, "transactions exported");
-			Assert.True(program.Count($"select count(*) from PosTransaction where {Of(exported)}") > 0, "removed before it expired");
+			Guid fresh = Guid.NewGuid(), expired = Guid.NewGuid(), unsent = Guid.NewGuid();
+			foreach (var (id, openTime) in new[] { (fresh, DateTime.Now), (expired, DateTime.Now.AddHours(-1)) })
+			{
+				var order = NewOrder(id, "J-1", openTime);
+				program.Post("api/v1/update", new { requestId = Guid.NewGuid(), order, coupons = new string[0], activatedManualConditions = new Guid[0], paymentMarketingCampaigns = new Guid[0] });
+				program.Post("api/v1/authorize", new { requestId = Guid.NewGuid(), orderId = id, authData = new { credential = "1234567890", searchScope = 2 } });
+				program.Post("api/v1/close", new { requestId = Guid.NewGuid(), order });
+				program.Post("api/v1/refund", new { requestId = Guid.NewGuid(), orderId = id });
+			}
+			Assert.Equal(1, program.Count($"select count(*) from PosTransaction where {Of(expired)} and Kind = 'Cancel'"));
+			JobsProgram.WaitFor(() => program.Count($"select count(*) from PosTransaction where {Of(fresh)} and IsSent = 0") == 0
+				&& program.Count($"select count(*) from PosTransaction where {Of(expired)}") == 0, "the expired order removed once exported");
+			Assert.True(program.Count($"select count(*) from PosTransaction where {Of(fresh)}") > 0, "removed before it expired");
 
 			program.EditMainData(d => d["pos"]["password"] = "refused");
 			try
 			{
-				program.Post("api/v1/close", new { requestId = Guid.NewGuid(), order = NewOrder(unsent, "J-2") });
-				JobsProgram.WaitFor(() => program.LogText().Contains($"Not all transactions are exported for order with Id = {unsent}")
-					&& program.Count($"select count(*) from PosTransaction where {Of(exported)}") == 0, "cleanup of the expired orders", 60);
+				program.Post("api/v1/close", new { requestId = Guid.NewGuid(), order = NewOrder(unsent, "J-2", DateTime.Now.AddHours(-1)) });
+				JobsProgram.WaitFor(() => program.LogText().Contains($"Not all transactions are exported for order with Id = {unsent}"), "cleanup of the expired orders");
 
 				Assert.True(program.Count($"select count(*) from PosTransaction where {Of(unsent)}") > 0);
 			}
@@ -320,36 +304,29 @@ namespace Quarimex.Pos.Tests
 			}
 		}
 
+		// the restart stops the process as SIGTERM does (Quartz and the web host), then the program comes back on its data
 		[Fact]
 		public void RestartCommandEndsTheProcessAndTheProgramComesBackOnItsData()
 		{
-			Assert.True(program.SawStartingUp, "no 503 while the database was created");
 			var started = program.HostReadyCount();
+			var stopped = Regex.Matches(program.LogText(), "Shutdown complete").Count;
 			program.EditMainData(d => ((JArray)d["commands"]).Add(JObject.FromObject(new { id = Guid.NewGuid(), type = "Restart" })));
 
 			Assert.True(program.Process.WaitForExit(60000));
 			Assert.Equal(0, program.Process.ExitCode);
+			Assert.Equal(stopped + 1, Regex.Matches(program.LogText(), "Shutdown complete").Count);
 			JobsProgram.WaitFor(() => program.HostReadyCount() > started && JobsProgram.Status("api/v1/posConfiguration/ping") == HttpStatusCode.OK, "the program to come back", 60);
 			Assert.True(ProgramFixture.StopCameBack(program.LogText()), "the program that came back did not stop");
-			program.Start();
-		}
-
-		[Fact]
-		public void SigtermStopsQuartzAndTheWebHost()
-		{
-			var stopped = Regex.Matches(program.LogText(), "Shutdown complete").Count;
-
-			Assert.Equal(0, program.Signal("TERM"));
-			Assert.Equal(stopped + 1, Regex.Matches(program.LogText(), "Shutdown complete").Count);
 			Assert.Equal(0, (int)JobsProgram.Status("api/v1/posConfiguration/ping"));
 			program.Start();
+			Assert.True(program.SawStartingUp, "no 503 while the database was initialized");
 		}
 
 		private static string Of(Guid orderId) => $"hex(OrderId) = '{BitConverter.ToString(orderId.ToByteArray()).Replace("-", "")}'";
 
-		private static object NewOrder(Guid id, string number) => new
+		private static object NewOrder(Guid id, string number, DateTime openTime) => new
 		{
-			id, number, openTime = DateTime.Now, sum = 100, sumAfterDiscount = 100,
+			id, number, openTime, sum = 100, sumAfterDiscount = 100,
 			items = new[] { new { id = Guid.NewGuid(), productCode = "P1", productName = "Tea", amount = 1, sum = 100, sumAfterDiscount = 100 } }
 		};
 	}

@@ -131,10 +131,7 @@ programs:[{id:'#15',name:'O1',programType:'Combined',isActive:true,wallets:[{id:
 		[InlineData("O1-CERT", 32)]
 		public void CheckinFindsGuest(string credential, int scope)
 		{
-			var order = Guid.NewGuid();
-
-			Assert.Equal(G(1), (string)Checkin(order, credential, scope).Json["userData"]["id"]);
-			Assert.Equal(G(1), (string)Authorize(order, "O1-500", 8).Json["userData"]["id"]);
+			Assert.Equal(G(1), (string)Checkin(Guid.NewGuid(), credential, scope).Json["userData"]["id"]);
 		}
 
 		[Fact]
@@ -209,7 +206,7 @@ programs:[{id:'#15',name:'O1',programType:'Combined',isActive:true,wallets:[{id:
 		{
 			var order = Guid.NewGuid();
 			Update(order);
-			Authorize(order, "O1-500", 8);
+			Assert.Equal(G(1), (string)Authorize(order, "O1-500", 8).Json["userData"]["id"]);
 
 			Assert.Equal(HttpStatusCode.OK, Send("unbindGuestFromOrder", new { orderId = order }).Status);
 			Assert.Equal(JTokenType.Null, Update(order).Json["userData"].Type);

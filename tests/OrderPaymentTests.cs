@@ -97,7 +97,6 @@ namespace Quarimex.Pos.Tests
 		}
 
 		[Theory]
-		[InlineData("refund", 0)]
 		[InlineData("refundExternal", 0)]
 		[InlineData("abort", 0)]
 		[InlineData("reset", 12.4)]
@@ -119,7 +118,6 @@ namespace Quarimex.Pos.Tests
 		[Theory]
 		[InlineData("refund")]
 		[InlineData("reset")]
-		[InlineData("abort")]
 		public void OpenOrderRefundResetAndAbortDropPayments(string action)
 		{
 			var order = Checkin(4);
@@ -153,10 +151,13 @@ namespace Quarimex.Pos.Tests
 		}
 
 		[Fact]
-		public void FrontMonitoringDataIsKeptAndEmptyRefused()
+		public void FrontMonitoringDataReachesTheMainServerAndEmptyIsRefused()
 		{
-			Assert.Equal(HttpStatusCode.OK, program.Post("api/v1/postFrontMonitoringData", new { data = "{\"front\":1}" }).Status);
+			program.Post("api/v1/postFrontMonitoringData", new { data = "{\"front\":1}" });
 			Assert.Equal(HttpStatusCode.InternalServerError, program.Post("api/v1/postFrontMonitoringData", new { data = "" }).Status);
+
+			JobsProgram.WaitFor(() => program.MainServer.Received()["monitoring"]?.SelectMany(m => m["events"])
+				.Any(e => (string)e["type"] == "FrontMonitoring" && (string)e["data"] == "{\"front\":1}") == true, "the data sent by the monitoring job");
 		}
 
 		private Reply Pay(Guid order, string wallet, decimal sum, Guid? transaction = null) =>

@@ -34,6 +34,7 @@ namespace Quarimex.Pos.Tests
 			File.WriteAllText(Path.Combine(DataFolder, "iikoCard5POS.config"),
 				"<configuration><overridableAppSettings><add key=\"StandaloneMode\" value=\"false\" />" +
 				"<add key=\"synchronizeJob.schedule\" value=\"\" /><add key=\"getServerCommandsJob.schedule\" value=\"\" />" +
+				"<add key=\"monitoringJob.schedule\" value=\"0/1 * * * * ?\" />" +
 				"</overridableAppSettings></configuration>");
 
 			MainServerData = Path.Combine(Root, "main-data.json");
@@ -46,9 +47,9 @@ namespace Quarimex.Pos.Tests
 
 			for (var i = 0; Call(HttpMethod.Get, "api/v1/posConfiguration/ping").Status != HttpStatusCode.OK; i++)
 			{
-				if (process.HasExited || i > 240)
+				if (process.HasExited || i > 1200)
 					Assert.Fail("the program did not start; see " + LogText());
-				Thread.Sleep(500);
+				Thread.Sleep(100);
 			}
 			Assert.Equal(HttpStatusCode.OK, Post("api/v1/posConfiguration/updateSettings",
 				new { login = Login, password = Password, mainServerHost = "localhost", bizPortToSync = MainServerPort }).Status);

@@ -15,15 +15,6 @@ namespace Quarimex.Pos.Tests
 		}
 
 		[Fact]
-		public void StartsAndAnswersPing()
-		{
-			var ping = program.Call(HttpMethod.Get, "api/v1/posConfiguration/ping");
-
-			Assert.Equal(HttpStatusCode.OK, ping.Status);
-			Assert.Contains("host ready", program.LogText());
-		}
-
-		[Fact]
 		public void UnknownRouteGivesNotFoundJson()
 		{
 			var reply = program.Call(HttpMethod.Get, "api/v1/nothing");

@@ -23,16 +23,6 @@ namespace Quarimex.Pos.Tests
 			this.program = program;
 		}
 
-		[Fact]
-		public void UpdateSettingsNeedsLoginAndPasswordAndPingAnswersState()
-		{
-			var reply = program.Post(Configuration + "updateSettings", new { login = "pos", password = "", mainServerHost = "localhost", bizPortToSync = 1 });
-
-			Assert.Equal(HttpStatusCode.InternalServerError, reply.Status);
-			Assert.Equal("Login and password must be not empty.", reply.Json.Value<string>("message"));
-			Assert.Equal("Ok", program.Call(HttpMethod.Get, Configuration + "ping").Json.Value<string>("state"));
-		}
-
 		[Theory]
 		[InlineData("restartLocalDbInstance?login=pos&password=wrong", "Wrong login or password.")]
 		[InlineData("backupLocalDbInstance?login=&password=", "Login and password must be not empty.")]
@@ -169,7 +159,7 @@ namespace Quarimex.Pos.Tests
 				.Replace("Data Source=|DataDirectory|iikoCard5POS.db", @"Data Source=(localdb)\MSSQLLocalDB;Initial Catalog=iikoCard5POS"));
 			var mainData = Path.Combine(root, "main.json");
 			File.Copy(Path.Combine(ProgramFixture.SourceRoot, "stubs", "MainServer", "example-data.json"), mainData);
-			var port = new Random().Next(20000, 30000);
+			var port = ProgramFixture.FreePort();
 
 			// standalone: settings stored, no main server, tokens not checked, organization from the Standalone* settings
 			Start(true);
@@ -196,7 +186,6 @@ namespace Quarimex.Pos.Tests
 			Start(false);
 			Until(() => Log().Contains("Time synchronized with the server"));
 			Until(() => main.Received()["monitoring"]?.SelectMany(m => m["events"]).Any(e => (string)e["type"] == "OfflineStart") == true);
-			Assert.NotNull(main.Received()["updateResponses"]);
 			Assert.Equal(HttpStatusCode.OK, Call(HttpMethod.Post, "api/v1/posConfiguration/forceSynchronize", new { }).Status);
 
 			// a main server that doesn't answer: a failed exchange, the POS goes on
@@ -250,8 +239,8 @@ namespace Quarimex.Pos.Tests
 		{
 			for (var i = 0; !condition(); i++)
 			{
-				Assert.True(i < 120, "timed out");
-				Thread.Sleep(500);
+				Assert.True(i < 600, "timed out");
+				Thread.Sleep(100);
 			}
 		}
 

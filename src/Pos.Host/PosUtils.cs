@@ -18,7 +18,7 @@ namespace Quarimex.Pos.Host
 			var commandLine = new[] { self.MainModule.FileName, Assembly.GetEntryAssembly().Location }
 				.Concat(System.Environment.GetCommandLineArgs().Skip(1)).Select(arg => "'" + arg.Replace("'", "'\\''") + "'");
 			var restarter = Process.Start("/bin/sh",
-				$"-c 'kill -TERM {self.Id}; while kill -0 {self.Id} 2>/dev/null; do sleep 1; done; exec \"$0\" \"$@\"' " + string.Join(" ", commandLine));
+				$"-c 'kill -TERM {self.Id}; while kill -0 {self.Id} 2>/dev/null; do sleep 0.1; done; exec \"$0\" \"$@\"' " + string.Join(" ", commandLine));
 			Log.Info($"Restarting: process {self.Id} stops, process {restarter.Id} starts the program again.");
 		}
 	}
