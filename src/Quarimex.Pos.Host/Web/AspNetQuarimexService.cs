@@ -78,5 +78,14 @@ namespace Quarimex.Pos.Host.Web
 		{
 			
 		}
+
+		// the web host ends on the cancellation: wait until it has stopped (port 7001 free) before the process ends
+		protected override void StopServices()
+		{
+			base.StopServices();
+			CancellationToken.Cancel();
+			if (builderTask != null)
+				Task.WaitAny(builderTask);
+		}
 	}
 }
