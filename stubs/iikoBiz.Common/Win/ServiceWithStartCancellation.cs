@@ -28,7 +28,7 @@ namespace iikoBiz.Common.Win
 		// the service control manager wants OnStart to return soon: start in the background
 		protected override void OnStart(string[] args) => startTask = Task.Run(StartServices);
 
-		// a stop during the start cancels the start first; the cancellation also ends the web host
+		// a stop during the start cancels the start first
 		protected override void OnStop()
 		{
 			if (!startTask.IsCompleted)
@@ -37,7 +37,6 @@ namespace iikoBiz.Common.Win
 				startTask.Wait();
 			}
 			StopServices();
-			CancellationToken.Cancel();
 		}
 
 		internal void RunInConsole(ManualResetEventSlim stopRequested)
