@@ -40,6 +40,16 @@ namespace Quarimex.Pos.Tests
 			Assert.Equal(HttpStatusCode.OK, program.Post("api/v1/cancelPay", new { orderId = order, transactionId = payment }).Status);
 			Assert.Equal(50m, Limit(order, Deposit));
 
+			var anonymous = Guid.NewGuid(); // no guest: the certificate alone pays
+			Assert.Equal(HttpStatusCode.OK, program.Post("api/v1/update", new { requestId = Guid.NewGuid(), order = Order(anonymous, Number(anonymous)) }).Status);
+			Assert.Equal(HttpStatusCode.OK, program.Post("api/v1/bindCertificate", new { orderId = anonymous, certificateNumber = "ORD2-CERT-7" }).Status);
+			var certificateLimit = Limit(anonymous, Certificates);
+			var certificatePayment = Guid.NewGuid();
+			Assert.Equal(HttpStatusCode.OK, Pay(anonymous, Certificates, 40, certificatePayment).Status);
+			Assert.NotEqual(certificateLimit, Limit(anonymous, Certificates));
+			Assert.Equal(HttpStatusCode.OK, program.Post("api/v1/cancelPay", new { orderId = anonymous, transactionId = certificatePayment }).Status);
+			Assert.Equal(certificateLimit, Limit(anonymous, Certificates));
+
 			var data = File.ReadAllText(program.MainServerData);
 			try
 			{
@@ -88,12 +98,13 @@ namespace Quarimex.Pos.Tests
 			Assert.Equal(HttpStatusCode.BadRequest, again.Status);
 			Assert.Contains("already processed", again.Json.Value<string>("errorMessage"));
 			Assert.Equal(12.4m, RefillSum(order)); // 5% of 108 by the example campaign and 7 by the deposit campaign
-			var kinds = Sent(order).Select(t => (string)t["type"]).OrderBy(t => t).ToArray();
+			var sent = Sent(order);
 			Assert.Equal(new[]
 			{
 				"ChangeCounterValueTransaction", "CloseOrderTransaction", "CouponActivationTransaction", "PayFromBalanceTransaction", "PayFromBalanceTransaction",
-				"RefillWalletFromOrderTransaction", "RefillWalletFromOrderTransaction", "SendSmsTransaction", "SetGuestCategoryTransaction"
-			}, kinds);
+				"RefillWalletFromOrderTransaction", "RefillWalletFromOrderTransaction", "SendSmsTransaction", "SendSmsTransaction", "SetGuestCategoryTransaction"
+			}, sent.Select(t => (string)t["type"]).OrderBy(t => t));
+			Assert.All(sent.Where(t => (string)t["type"] == "SendSmsTransaction"), sms => Assert.True((DateTimeOffset)sms["smsDieTime"] > DateTimeOffset.Now, sms.ToString()));
 		}
 
 		[Theory]
@@ -238,7 +249,7 @@ namespace Quarimex.Pos.Tests
 				wallets = new[] { new { id = Deposit, name = "Deposit", isActive = true } },
 				campaigns = new[]
 				{
-					Campaign(1, Binding(1, new { name = "pay", kind = "PaymentFromBalance", settings = new { maxSum = 80 } }, new { name = "refill", kind = "BonusAccrual", settings = new { sum = 7 } },
+					Campaign(1, Binding(1, new { name = "pay", kind = "PaymentFromBalance", settings = new { maxSum = 80, smsTemplate = "Paid, {Name}" } }, new { name = "refill", kind = "BonusAccrual", settings = new { sum = 7 } },
 						new { name = "category", kind = "ChangeGuestCategory", settings = new { categoryId = "c2000000-0000-0000-0000-000000000001", mode = "Add" } },
 						new { name = "sms", kind = "SendSms", settings = new { text = "Thanks" } },
 						new { name = "counter", kind = "ChangeCounter", settings = new { counterId = "c3000000-0000-0000-0000-000000000001", diff = 1 } }))
@@ -262,7 +273,7 @@ namespace Quarimex.Pos.Tests
 				}));
 			}
 			var certificates = (JArray)data["certificates"];
-			for (var n = 1; n <= 6; n++)
+			for (var n = 1; n <= 7; n++)
 			{
 				var certificate = Id($"91200000-0000-0000-0000-00000000000{n}", new
 				{

@@ -129,7 +129,7 @@ namespace Quarimex.Pos.Tests
 		{
 			var request = new HttpRequestMessage(method, path);
 			if (body != null)
-				request.Content = new StringContent(body as string ?? JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+				request.Content = body as HttpContent ?? new StringContent(body as string ?? JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
 			if (token != null)
 				request.Headers.Add("AccessToken", token);
 			try
@@ -145,6 +145,8 @@ namespace Quarimex.Pos.Tests
 				return new Reply(0, null, null);
 			}
 		}
+
+		public static HttpContent Form(string fields) => new StringContent(fields, Encoding.UTF8, "application/x-www-form-urlencoded");
 
 		public void Dispose()
 		{

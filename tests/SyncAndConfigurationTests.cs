@@ -24,12 +24,12 @@ namespace Quarimex.Pos.Tests
 		}
 
 		[Theory]
-		[InlineData("restartLocalDbInstance?login=pos&password=wrong", "Wrong login or password.")]
-		[InlineData("backupLocalDbInstance?login=&password=", "Login and password must be not empty.")]
-		[InlineData("grantAccess?login=other&password=pos-password&userName=u", "Wrong login or password.")]
-		public void LocalDbCallsRefuseWrongLoginFirst(string call, string message)
+		[InlineData("restartLocalDbInstance", "login=pos&password=wrong", "Wrong login or password.")]
+		[InlineData("backupLocalDbInstance?login=pos&password=pos-password", "", "Login and password must be not empty.")] // not read from the address
+		[InlineData("grantAccess", "login=other&password=pos-password&userName=u", "Wrong login or password.")]
+		public void LocalDbCallsRefuseWrongLoginFirst(string call, string form, string message)
 		{
-			var reply = program.Call(HttpMethod.Get, Configuration + call);
+			var reply = program.Call(HttpMethod.Post, Configuration + call, ProgramFixture.Form(form));
 
 			Assert.Equal("AuthenticationException", reply.Json.Value<string>("code"));
 			Assert.Equal(message, reply.Json.Value<string>("message"));
@@ -168,14 +168,14 @@ namespace Quarimex.Pos.Tests
 				new { login = "pos", password = "pos-password", mainServerHost = "localhost", bizPortToSync = port }).Status);
 			Assert.Equal("The POS works in standalone mode: there is no main server.", Call(HttpMethod.Get, "api/v1/sync").Json.Value<string>("message"));
 			Assert.Equal(HttpStatusCode.OK, Call(HttpMethod.Post, "api/v2/guests/tryFindGuest", new { credential = "1234567890", searchScope = 2 }).Status);
-			Assert.Contains("Standalone organization settings created: USD", Log());
+			Assert.Contains("Standalone organization settings created: USD, minimum denomination 0,01", Log());
 
 			// the LocalDb stand-in: backup file, restart, grantAccess answers what its SQL gives
-			Assert.Equal(HttpStatusCode.OK, Call(HttpMethod.Get, "api/v1/posConfiguration/backupLocalDbInstance?login=pos&password=pos-password").Status);
+			Assert.Equal(HttpStatusCode.OK, Call(HttpMethod.Post, "api/v1/posConfiguration/backupLocalDbInstance", ProgramFixture.Form("login=pos&password=pos-password")).Status);
 			Assert.Single(Directory.GetFiles(Path.Combine(Data, "Backup"), "iikoCard5POS_Final_*.db"));
-			Assert.Equal(HttpStatusCode.OK, Call(HttpMethod.Get, "api/v1/posConfiguration/restartLocalDbInstance?login=pos&password=pos-password").Status);
+			Assert.Equal(HttpStatusCode.OK, Call(HttpMethod.Post, "api/v1/posConfiguration/restartLocalDbInstance", ProgramFixture.Form("login=pos&password=pos-password")).Status);
 			Assert.Contains("LocalDB instance 'MSSQLLocalDB' restarted.", Log());
-			var grant = Call(HttpMethod.Get, "api/v1/posConfiguration/grantAccess?login=pos&password=pos-password&userName=u").Json;
+			var grant = Call(HttpMethod.Post, "api/v1/posConfiguration/grantAccess", ProgramFixture.Form("login=pos&password=pos-password&userName=u")).Json;
 			Assert.False(grant.Value<bool>("success"));
 			Assert.Contains("CREATE LOGIN [u] FROM WINDOWS", grant.Value<string>("message"));
 			Stop();
@@ -227,7 +227,9 @@ namespace Quarimex.Pos.Tests
 				"<add key=\"StandaloneCurrencyIsoName\" value=\"USD\" /><add key=\"synchronizeJob.schedule\" value=\"\" />" +
 				"<add key=\"getServerCommandsJob.schedule\" value=\"0/1 * * * * ?\" /><add key=\"monitoringJob.schedule\" value=\"0/1 * * * * ?\" />" +
 				"</overridableAppSettings></configuration>");
+			Environment.SetEnvironmentVariable("LC_ALL", "ru_RU.UTF-8"); // decimal comma: the settings' "0.01" must still read
 			process = ProgramFixture.Run(Path.Combine(root, "bin", "Quarimex.Pos.Host.exe"), root);
+			Environment.SetEnvironmentVariable("LC_ALL", null);
 			Until(() => !process.HasExited && Call(HttpMethod.Get, "api/v1/posConfiguration/ping").Status == HttpStatusCode.OK);
 		}
 

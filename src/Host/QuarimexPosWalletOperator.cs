@@ -88,7 +88,7 @@ namespace Quarimex.Pos.Host
 
 			var walletInfoList = new List<IPaymentBalanceInfo>();
 
-			foreach (var userWallet in wallets)
+			foreach (var userWallet in wallets.Where(w => includeInactive || w.Wallet.IsActive))
 			{
 				walletInfoList.Add(new UserWalletInfo(userWallet.UserWalletId, Convert(userWallet.Wallet), userWallet.Balance));
 			}

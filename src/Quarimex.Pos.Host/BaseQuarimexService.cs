@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
@@ -88,7 +89,7 @@ namespace Quarimex.Pos.Host
 				schedulerHost = AfterWebInit(assemblyVersion, scope);
 				Log.Debug("iikoCard5 POS Service host ready.");
 			}
-			catch (TaskCanceledException ex)
+			catch (OperationCanceledException ex)
 			{
 				LogExceptionHelper.LogException(Log, "Cancellation called.", ex);
 				Log.Debug("Trying to stop services...");
@@ -111,7 +112,7 @@ namespace Quarimex.Pos.Host
 			var dbVersionRepository = lifetimeScope.Resolve<IDbVersionRepository>();
 			var settingsProvider = AppSettingsProvider.Instance;
 			var currencyIsoName = settingsProvider.GetStringValue("StandaloneCurrencyIsoName", "RUB");
-			var minimumDenomination = decimal.Parse(settingsProvider.GetStringValue("StandaloneMinimumDenomination", "0"));
+			var minimumDenomination = decimal.Parse(settingsProvider.GetStringValue("StandaloneMinimumDenomination", "0"), CultureInfo.InvariantCulture);
 			var decimalPartLength = settingsProvider.GetIntValue("StandaloneDecimalPartLength", 2);
 			StartupHelper.InitPosState(sessionManager, dbVersionRepository, posServerState, assemblyVersion, currencyIsoName, minimumDenomination, decimalPartLength, Log);
 

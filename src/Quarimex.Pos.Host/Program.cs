@@ -34,7 +34,7 @@ namespace Quarimex.Pos.Host
 			}
 			catch (Exception e)
 			{
-				log.Error("Failed to attach SystemEvents handlers", e);
+				Console.Error.WriteLine("Failed to attach SystemEvents handlers: " + e);
 			}
 
 			AppDomain.CurrentDomain.ProcessExit += CurrentDomainOnProcessExit;

@@ -147,7 +147,7 @@ namespace Quarimex.Pos.Host.Loyalty
                     OrderId = engineContext.Order.Id,
                     SmsText = text,
                     MarketingCampaignId = operation.MarketingCampaignId,
-                    SmsDieTime = SystemTime.NowOffset,
+                    SmsDieTime = now.AddDays(1),
                     Guest = guest
                 };
 

@@ -23,7 +23,7 @@ namespace Quarimex.Pos.Host
         public object AfterReceiveRequest(ref Message request, IClientChannel channel, InstanceContext instanceContext)
         {
             HttpRequestMessageProperty httpRequestMessage = (HttpRequestMessageProperty)request.Properties[HttpRequestMessageProperty.Name];
-            if (request.Headers.To.ToString().Contains("getAccessToken"))
+            if (request.Headers.To.AbsolutePath.EndsWith("/getAccessToken"))
             {
                 string clientAddress = (request.Properties[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty)?.Address ??
                                        "undefined";

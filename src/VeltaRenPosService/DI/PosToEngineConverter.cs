@@ -259,7 +259,7 @@ namespace Quarimex.Pos.Host.Converter
 
 		public static System.Collections.Generic.Dictionary<Domain.BO.Section, System.Collections.Generic.List<ActionConditionsBinding>> GetBindings(ISession session, DateTime loyaltyCalculationDate) {
 			var campaigns = Domain.Repositories.MarketingCampaign.GetAll(session).ToList();
-			var allProgram = campaigns.Select(mc => mc.Program).Distinct().ToDictionary(p => p.Id, ToProgramInfo);
+			var allProgram = campaigns.Where(mc => mc.Program != null).Select(mc => mc.Program).Distinct().ToDictionary(p => p.Id, ToProgramInfo);
 			var allWallets = Domain.Repositories.Wallet.GetAll(session).ToDictionary(w => w.Program.Id, w => (Guid?)w.Id);
 
 			var actionConditionsBindings = Enum.GetValues(typeof(Domain.BO.Section)).Cast<Domain.BO.Section>().ToDictionary(s => s, _ => new System.Collections.Generic.List<ActionConditionsBinding>());

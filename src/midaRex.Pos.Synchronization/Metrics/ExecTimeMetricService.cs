@@ -32,5 +32,25 @@ namespace midaRex.Pos.Synchronization.Metrics
 				return taken;
 			}
 		}
+
+		// metrics taken but not sent go back, merged with those added since
+		public void RestoreMetrics(IList<ExecTimeMetric> taken)
+		{
+			lock (syncObject)
+			{
+				foreach (var old in taken)
+				{
+					if (!metrics.TryGetValue(old.Method, out var metric))
+					{
+						metrics[old.Method] = old;
+						continue;
+					}
+					metric.Count += old.Count;
+					metric.FromCacheCount += old.FromCacheCount;
+					metric.TotalMs += old.TotalMs;
+					metric.MaxMs = Math.Max(metric.MaxMs, old.MaxMs);
+				}
+			}
+		}
 	}
 }

@@ -7,5 +7,7 @@ namespace midaRex.Pos.Synchronization.Metrics
 		void AddExecTimeMetric(string methodName, long milliseconds, bool fromCache);
 
 		IList<ExecTimeMetric> TakeMetrics();
+
+		void RestoreMetrics(IList<ExecTimeMetric> taken);
 	}
 }

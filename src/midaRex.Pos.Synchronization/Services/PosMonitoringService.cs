@@ -72,6 +72,7 @@ namespace midaRex.Pos.Synchronization.Services
 			}
 			catch (MainServerException ex)
 			{
+				execTimeMetricService.RestoreMetrics(metrics);
 				Log.Warn("Monitoring events were not sent: " + ex.Message);
 			}
 		}

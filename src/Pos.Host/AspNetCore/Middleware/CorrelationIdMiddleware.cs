@@ -34,11 +34,11 @@ namespace jalneLio.Common.AspNetCore.Middleware
             {
                 if (context.Request.Headers.TryGetValue("correlationId", out var containedCorrelationId))
                 {
-                    correlationIdStr = containedCorrelationId.Single();
+                    correlationIdStr = containedCorrelationId.First();
                 }
                 else if (context.Request.Headers.TryGetValue("TrnCorrelationId", out var containedTrnCorrelationId))
                 {
-                    correlationIdStr = containedTrnCorrelationId.Single();
+                    correlationIdStr = containedTrnCorrelationId.First();
                 }
             }
             if (Guid.TryParse(correlationIdStr, out var correlationId))

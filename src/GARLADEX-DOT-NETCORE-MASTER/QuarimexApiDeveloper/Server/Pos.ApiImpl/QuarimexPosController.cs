@@ -551,7 +551,7 @@ namespace Quarimex.Pos.Host
                 getComboProductPriceCache,
                 request,
                 this.GetComboProductPriceInternal,
-                Resources.AbortOperationFailed,
+                Resources.GetComboProductPriceOperationFailed,
                 nameof(this.GetComboProductPrice)).GetValueOrDefault();
         }
 
@@ -572,7 +572,7 @@ namespace Quarimex.Pos.Host
                 checkAndGetComboPriceCache,
                 request,
                 this.CheckAndGetComboPriceInternal,
-                Resources.AbortOperationFailed,
+                Resources.CheckAndGetComboPriceOperationFailed,
                 nameof(this.CheckAndGetComboPrice));
         }
 
@@ -1527,9 +1527,9 @@ namespace Quarimex.Pos.Host
 
 			LogExtensions.DebugFormat(Log, "Cancel pay for order {0}{1}", order.Id, TerminalIdForLog);
 
-			if (!order.GuestId.HasValue)
+			if (!order.GuestId.HasValue && !order.CertificateId.HasValue)
 			{
-				LogExtensions.ErrorFormat(Log, "Order {0} is not binded to user. Nothing to cancel.", order.Id);
+				LogExtensions.ErrorFormat(Log, "Order {0} is not binded to user or certificate. Nothing to cancel.", order.Id);
 				return;
 			}
 

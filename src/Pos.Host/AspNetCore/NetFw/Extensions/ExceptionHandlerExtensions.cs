@@ -91,7 +91,7 @@ namespace jalneLio.Common.AspNetCore.NetFw.Extensions
             {
                 await next();
 
-                if (context.Response.StatusCode != 404)
+                if (context.Response.StatusCode != 404 || context.Response.HasStarted)
                 {
                     return;
                 }

@@ -21,7 +21,8 @@ namespace jalneLio.Common.AspNetCore.NetFw.Middleware
         public async Task Invoke(HttpContext context)
         {
 
-            string strValue = await new StreamReader(context.Request.Body).ReadToEndAsync();
+            var requestBody = context.Request.Body;
+            string strValue = await new StreamReader(requestBody).ReadToEndAsync();
 
             if(!string.IsNullOrEmpty(strValue))
             {
@@ -48,7 +49,7 @@ namespace jalneLio.Common.AspNetCore.NetFw.Middleware
 
                     }
                 }
-                catch (Exception e)
+                catch (Exception e) when (context.Request.Body == requestBody)
                 {
 
                 }
@@ -123,11 +124,12 @@ namespace jalneLio.Common.AspNetCore.NetFw.Middleware
                         }
                     }
                 }
-                catch (Exception e)
+                catch (Exception e) when (context.Request.Body == requestBody)
                 {
 
                 }
 
+                requestBody.Position = 0;
             }
 
             await next(context);

@@ -45,20 +45,20 @@ namespace Quarimex.Pos.Host.Web.Controllers
             Service.ForceGetCommands();
         }
 
-        [HttpGet, ActionName("restartLocalDbInstance")]
-        public void RestartLocalDbInstance(string login, string password)
+        [HttpPost, ActionName("restartLocalDbInstance")]
+        public void RestartLocalDbInstance([FromForm] string login, [FromForm] string password)
         {
             QuarimexPosConfigurationController.RestartLocalDbInstance(sessionManager, Service, vendorSpecificFactory, login, password);
         }
 
-        [HttpGet, ActionName("backupLocalDbInstance")]
-        public void BackupLocalDbInstance(string login, string password)
+        [HttpPost, ActionName("backupLocalDbInstance")]
+        public void BackupLocalDbInstance([FromForm] string login, [FromForm] string password)
         {
             QuarimexPosConfigurationController.BackupLocalDbInstance(sessionManager, Service, vendorSpecificFactory, login, password);
         }
 
-        [HttpGet, ActionName("grantAccess")]
-        public GrantAccessResult GrantAccess(string login, string password, string userName)
+        [HttpPost, ActionName("grantAccess")]
+        public GrantAccessResult GrantAccess([FromForm] string login, [FromForm] string password, [FromForm] string userName)
         {
             return QuarimexPosConfigurationController.GrantAccess(sessionManager, Service, login, password, userName);
         }
