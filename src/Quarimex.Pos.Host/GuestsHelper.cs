@@ -63,9 +63,9 @@ namespace Quarimex.Pos.Host
                 IList<GuestIdWithCard> guestIds = Repositories.MagnetCard.GetGuestIdsByNumber(session, authData.Credential, false);
                 if(guestIds.Count == 1)
                 {
-                    var guestId = guestIds.Single();
-                    return new AuthGuestResult(Repositories.Guest.GetById(session, guestId.GuestId), authData.Credential,
-                        AuthType.ByMagnetCardNumber, guestId.Track, guestId.Number);
+                    var guestIdWithCard = guestIds.Single();
+                    return new AuthGuestResult(Repositories.Guest.GetById(session, guestIdWithCard.GuestId), authData.Credential,
+                        AuthType.ByMagnetCardNumber, guestIdWithCard.Track, guestIdWithCard.Number);
                 }
 
                 if(guestIds.Count > 1)

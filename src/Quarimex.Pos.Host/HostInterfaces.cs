@@ -30,6 +30,6 @@ namespace Quarimex.Pos.Host.Loyalty
 {
 	internal interface IDiscountOperationProcessor
 	{
-		void ProcessOperations(PosOrder order, List<BaseOperation> operations, bool canLog);
+		void ProcessOperations(PosOrder order, List<BaseOperation> operations, bool deletePayFromBalanceTransactions);
 	}
 }

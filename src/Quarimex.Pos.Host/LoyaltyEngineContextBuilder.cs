@@ -46,7 +46,7 @@ namespace Quarimex.Pos.Host
 			walletOperator = new QuarimexPosWalletOperator(session);
 			transactionsOperator = new QuarimexPosTransactionsOperator(session);
 			guestCounterOperator = new QuarimexPosGuestCounterOperator(session);
-			guestCounterLoyaltyOperator = new QuarimexPosGuestLoyaltyCounterOperator(session);
+			guestLoyaltyCounterOperator = new QuarimexPosGuestLoyaltyCounterOperator(session);
 			userWalletCounterOperator = new QuarimexPosUserWalletCounterOperator(session);
 			magnetCardOperator = new QuarimexPosMagnetCardOperator(session);
 
@@ -76,7 +76,6 @@ namespace Quarimex.Pos.Host
 
 			var guest = guestId == null ? null : Repositories.Guest.GetById(session, guestId.Value);
 
-			var userSettings = organizationSettings;
 
 			var heldManualCheckActionConditionBindings = bindings[Section.InAir];
 
@@ -85,10 +84,10 @@ namespace Quarimex.Pos.Host
 				walletOperator,
 				transactionsOperator,
 				guestCounterOperator,
-				guestCounterLoyaltyOperator,
+				guestLoyaltyCounterOperator,
 				userWalletCounterOperator,
 				activatedManualConditions,
-				PosToEngineConverter.ConvertOrganization(userSettings),
+				PosToEngineConverter.ConvertOrganization(organizationSettings),
 				PosToEngineConverter.ConvertOrder(Order),
 				bindings[Section.OnCloseCheck],
 				heldManualCheckActionConditionBindings,
@@ -140,7 +139,7 @@ namespace Quarimex.Pos.Host
 		private readonly QuarimexPosWalletOperator walletOperator;
 		private readonly QuarimexPosTransactionsOperator transactionsOperator;
 		private readonly QuarimexPosGuestCounterOperator guestCounterOperator;
-		private readonly QuarimexPosGuestLoyaltyCounterOperator guestCounterLoyaltyOperator;
+		private readonly QuarimexPosGuestLoyaltyCounterOperator guestLoyaltyCounterOperator;
 		private readonly QuarimexPosUserWalletCounterOperator userWalletCounterOperator;
 		private readonly QuarimexPosMagnetCardOperator magnetCardOperator;
 		private readonly ISet<Guid> activatedManualConditions;

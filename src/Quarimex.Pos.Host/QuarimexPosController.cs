@@ -148,7 +148,7 @@ namespace Quarimex.Pos.Host
                                               });
         }
 
-        #region Implementation of IQuarimexPosController
+        #region Implementation of IQuarimexService
 
         public string GetAccessToken(string userName, string password, [CanBeNull] string terminalId = null, [CanBeNull] string clientProtocol = null,
             string clientType = null, string machineName = null, string rmsVersion = null)
@@ -168,7 +168,7 @@ namespace Quarimex.Pos.Host
                         if (!string.IsNullOrEmpty(clientProtocol))
                         {
                             if (!EnumUtils.TryParseAndCheck(clientProtocol, ref protocolVersion) ||
-                                (int)protocolVersion > (int)CommonConstants.CurrentClientProtocol)
+                                protocolVersion > CommonConstants.CurrentClientProtocol)
                             {
                                 throw new ApiException(
                                     $"Wrong client protocol version [{clientProtocol}]. Highest supported version is [{(int)CommonConstants.CurrentClientProtocol}].",
@@ -199,9 +199,7 @@ namespace Quarimex.Pos.Host
                         UpdatePosClientInfo(session, terminalId, protocolVersion, type, machineName, rmsVersion);
 
                         var accessTokenData = BaseAccessTokenService.GetAccessTokenData(userName, TimeSpan.FromHours(1), terminalId);
-                        var token = this.apiAccessTokenService.Encrypt(accessTokenData);
-
-                        return token;
+                        return this.apiAccessTokenService.Encrypt(accessTokenData);
                     };
 
                 return this.CallTransactedWrapException(
@@ -231,7 +229,7 @@ namespace Quarimex.Pos.Host
 
         private static string CreateTerminalId(string terminalId, PosClientType type, string userName)
         {
-            var hosCaller = ThreadLocalCollection.GetValueOrDefault("clientUserAgent", null) as string;
+            var userAgent = ThreadLocalCollection.GetValueOrDefault("clientUserAgent", null) as string;
 
             if (type == PosClientType.IikoOffice)
             {
@@ -242,14 +240,12 @@ namespace Quarimex.Pos.Host
                 var terminal = Uri.UnescapeDataString(terminalId).FromBase64();
                 ThreadLocalCollection.SetValue("clientUserAgent", terminal);
 
-                if (hosCaller != null)
+                if (userAgent != null)
                 {
-                    Log.Warn("BackOffice terminal sent non-empty UserAgent value: " + hosCaller + ", terminal: " + terminal + ".");
+                    Log.Warn("BackOffice terminal sent non-empty UserAgent value: " + userAgent + ", terminal: " + terminal + ".");
                 }
 
-                terminalId = terminalId.GetHashCode().ToString();
-
-                return terminalId;
+                return terminalId.GetHashCode().ToString();
             }
 
             if (!terminalId.IsNullOrWhiteSpace())
@@ -263,7 +259,7 @@ namespace Quarimex.Pos.Host
                 clientAddress = userName;
             }
 
-            return (clientAddress + " " + hosCaller?.GetHashCode()).Trim();
+            return (clientAddress + " " + userAgent?.GetHashCode()).Trim();
         }
 
         private static void UpdatePosClientInfo(
@@ -926,16 +922,16 @@ namespace Quarimex.Pos.Host
                 comboPickResult.IsOptimal);
 		}
 
-        private ComboSpecification[] GetCampaignSpecifications(HashSet<Guid> campaignActionsId,
-            List<ComboAction> comboSpecificationsByActionId)
+        private ComboSpecification[] GetCampaignSpecifications(HashSet<Guid> campaignActionIds,
+            List<ComboAction> combos)
         {
-            return comboSpecificationsByActionId.Where(x => campaignActionsId.Contains(x.Id)).Select(ConvertActionToSpecification).ToArray();
+            return combos.Where(x => campaignActionIds.Contains(x.Id)).Select(ConvertActionToSpecification).ToArray();
         }
 
-        private AvailableCombo[] GetComboCombinations(HashSet<Guid> campaignActionsId,
-            List<AssembledCombo> availableComboByActionId)
+        private AvailableCombo[] GetComboCombinations(HashSet<Guid> campaignActionIds,
+            List<AssembledCombo> pickedCombos)
         {
-            return availableComboByActionId.Where(x => campaignActionsId.Contains(x.ActionId)).Select(ConvertAssembledToAvailable).ToArray();
+            return pickedCombos.Where(x => campaignActionIds.Contains(x.ActionId)).Select(ConvertAssembledToAvailable).ToArray();
         }
 
         private static AvailableCombo ConvertAssembledToAvailable(AssembledCombo assembledCombo)
@@ -994,14 +990,14 @@ namespace Quarimex.Pos.Host
                 request.PaymentMarketingCampaigns.AsString(),
                 TerminalIdForLog);
 
-            var pamentMarketingCampaigns = request.PaymentMarketingCampaigns ?? Domain.Repositories.MarketingCampaign.GetAll(ctx.Session).Where(
+            var paymentMarketingCampaigns = request.PaymentMarketingCampaigns ?? Domain.Repositories.MarketingCampaign.GetAll(ctx.Session).Where(
                 x => x.IsActive).Select(x => x.Id).ToArray();
 
             var contextBuilder = new LoyaltyEngineContextBuilder(
                 ctx.Session,
                 offlineStatusChecker,
                 ChequeGenerationMode.None,
-				pamentMarketingCampaigns,
+				paymentMarketingCampaigns,
                 DiscountsMode.IgnoreDiscounts,
                 order.ActivatedManualConditions,
                 loyaltyEnginePrintService,
@@ -1094,7 +1090,7 @@ namespace Quarimex.Pos.Host
 				return;
 			}
 
-			DiscountsModeHelper.SetBuilderDiscountsMode(buildOrder: existingOrder, postUpdateDiscounts: requestDiscountsMode, builder: builder);
+			DiscountsModeHelper.SetBuilderDiscountsMode(order: existingOrder, requestDiscountsMode: requestDiscountsMode, builder: builder);
 		}
 
         private static void AssertChangeGuest(ISession session, bool isMobile, Order existingOrder,
@@ -1751,28 +1747,28 @@ namespace Quarimex.Pos.Host
             if (ctx == null) throw new ArgumentNullException(nameof(ctx));
             if (request == null) throw new ArgumentNullException(nameof(request));
 
-            var exampleGroup = ComboAction.GetMostProfitableProductCandidate(GetComboGroup(ctx.Session,
+            var product = ComboAction.GetMostProfitableProductCandidate(GetComboGroup(ctx.Session,
                                                                                            request.ComboSourceActionId,
                                                                                            request.Group.ComboGroupId),
                                                                              request.Group.OrderItemWithModifiers.Select(PosToEngineConverter.FromDto).ToArray());
-            return exampleGroup == null ? decimal.Zero : exampleGroup.PriceModificationAmount.GetValueOrDefault();
+            return product == null ? decimal.Zero : product.PriceModificationAmount.GetValueOrDefault();
         }
 
         private decimal GetComboPriceInternal(CallContext ctx, GetComboPriceRequest request)
         {
-            var priceResult = GetComboAction(ctx, request);
+            var priceResult = CalculateComboPrice(ctx, request);
 
             return priceResult.Price;
         }
 
         private CalculateComboPriceResult CheckAndGetComboPriceInternal(CallContext ctx, GetComboPriceRequest request)
         {
-            var priceResult = GetComboAction(ctx, request);
+            var priceResult = CalculateComboPrice(ctx, request);
 
             return priceResult.ToDto();
         }
 
-        private static LoyaltyProgramEngine.Operations.CalculateComboPriceResult GetComboAction(CallContext ctx, GetComboPriceRequest request)
+        private static LoyaltyProgramEngine.Operations.CalculateComboPriceResult CalculateComboPrice(CallContext ctx, GetComboPriceRequest request)
         {
             if (ctx == null) throw new ArgumentNullException(nameof(ctx));
             if (request == null) throw new ArgumentNullException(nameof(request));
@@ -1789,12 +1785,12 @@ namespace Quarimex.Pos.Host
 
         private ICollection<ComboCategory> GetUsedComboCategories(ISession session, LoyaltyProgramEngine.LoyaltyResult loyaltyResult)
         {
-            var comboCategoriesIds = loyaltyResult.DiscountMarketingCampaigns
+            var comboAvailableOperations = loyaltyResult.DiscountMarketingCampaigns
 			.SelectMany(p => p.Operations.OfType<LoyaltyProgramEngine.Operations.ComboAvailableOperation>())
 			.Where(op => op.Category != null)
 			.ToArray();
 
-            var comboCategoryIds = comboCategoriesIds
+            var comboCategoryIds = comboAvailableOperations
                 .Select(op => op.Category.Value)
                 .Distinct()
                 .ToArray();
@@ -1806,7 +1802,7 @@ namespace Quarimex.Pos.Host
                          comboCategoryIds.Contains(c.Id))
                 .ToList();
 
-            foreach (var comboAvailableOperation in comboCategoriesIds)
+            foreach (var comboAvailableOperation in comboAvailableOperations)
             {
                 if (!comboCategories.Select(c => c.Id).Contains(comboAvailableOperation.Category.Value))
                 {

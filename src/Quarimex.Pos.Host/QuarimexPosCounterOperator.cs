@@ -73,9 +73,7 @@ namespace Quarimex.Pos.Host
                 return decimal.Zero;
             }
 
-            decimal result = repository.GetCounterValue(session, parentEntity, boMetric, CounterConverter.FromEngine(period));
-
-            return result;
+            return repository.GetCounterValue(session, parentEntity, boMetric, CounterConverter.FromEngine(period));
         }
 
         private static Domain.BO.Counter.CounterMetric ConvertToBO(CounterMetric metric)

@@ -259,24 +259,24 @@ namespace Quarimex.Pos.Host.Converter
 
 		public static System.Collections.Generic.Dictionary<Domain.BO.Section, System.Collections.Generic.List<ActionConditionsBinding>> GetBindings(ISession session, DateTime loyaltyCalculationDate) {
 			var campaigns = Domain.Repositories.MarketingCampaign.GetAll(session).ToList();
-			var allProgram = campaigns.Where(mc => mc.Program != null).Select(mc => mc.Program).Distinct().ToDictionary(p => p.Id, ToProgramInfo);
+			var allPrograms = campaigns.Where(mc => mc.Program != null).Select(mc => mc.Program).Distinct().ToDictionary(p => p.Id, ToProgramInfo);
 			var allWallets = Domain.Repositories.Wallet.GetAll(session).ToDictionary(w => w.Program.Id, w => (Guid?)w.Id);
 
 			var actionConditionsBindings = Enum.GetValues(typeof(Domain.BO.Section)).Cast<Domain.BO.Section>().ToDictionary(s => s, _ => new System.Collections.Generic.List<ActionConditionsBinding>());
 
 			foreach (var campaign in campaigns) {
-				var program = campaign.Program == null ? null : allProgram[campaign.Program.Id];
+				var program = campaign.Program == null ? null : allPrograms[campaign.Program.Id];
 				Guid? walletId = (program == null ? default(Guid?) : allWallets.GetOrDefault(campaign.Program.Id));
 
-				var campaignInfoTemp = new MarketingCampaignInfo(campaign.Id, campaign.IsActive, campaign.Name, campaign.NameForUser, campaign.PeriodFrom, campaign.PeriodTo,
+				var campaignInfo = new MarketingCampaignInfo(campaign.Id, campaign.IsActive, campaign.Name, campaign.NameForUser, campaign.PeriodFrom, campaign.PeriodTo,
 				                                                program, walletId);
 
-				if (!campaignInfoTemp.IsActiveForDate(loyaltyCalculationDate)) {
+				if (!campaignInfo.IsActiveForDate(loyaltyCalculationDate)) {
 					continue;
 				}
 
 				foreach (var binding in campaign.Bindings.OrderBy(b => b.Priority)) {
-					actionConditionsBindings[binding.Section].Add(ActionConditionFactory.GetBinding(binding, campaignInfoTemp));
+					actionConditionsBindings[binding.Section].Add(ActionConditionFactory.GetBinding(binding, campaignInfo));
 				}
 			}
 

@@ -40,11 +40,9 @@ namespace Quarimex.Pos.Host.Loyalty
 
         private void Process(IDiscountOperation operation, PosOrder order, Domain.BO.Guest guestBo)
         {
-            decimal discountSum = operation.DiscountSum;
+            DiscountSumTransaction transaction = new DiscountSumTransaction(SystemTime.NowOffset, guestBo, order.Id, operation.DiscountSum, operation.MarketingCampaignId, operation.ActionId);
 
-            DiscountSumTransaction dT = new DiscountSumTransaction(SystemTime.NowOffset, guestBo, order.Id, discountSum, operation.MarketingCampaignId, operation.ActionId);
-
-            Repositories.Transaction.Add(session, dT);
+            Repositories.Transaction.Add(session, transaction);
         }
     }
 }

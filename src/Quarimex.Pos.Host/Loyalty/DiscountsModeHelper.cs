@@ -7,11 +7,11 @@ namespace Quarimex.Pos.Host.Loyalty
 {
     internal static class DiscountsModeHelper
     {
-        public static void SetBuilderDiscountsMode(PosOrder buildOrder, Contracts.Data.DiscountsMode postUpdateDiscounts, LoyaltyEngineContextBuilder builder)
+        public static void SetBuilderDiscountsMode(PosOrder order, Contracts.Data.DiscountsMode requestDiscountsMode, LoyaltyEngineContextBuilder builder)
         {
-            if (buildOrder.DiscountsMode == Domain.BO.DiscountsMode.RecalculationNeeded)
+            if (order.DiscountsMode == Domain.BO.DiscountsMode.RecalculationNeeded)
             {
-                if (postUpdateDiscounts.HasFlag(Contracts.Data.DiscountsMode.ManualRepriceItems))
+                if (requestDiscountsMode.HasFlag(Contracts.Data.DiscountsMode.ManualRepriceItems))
                 {
                     builder.DiscountsMode &= ~LoyaltyProgramEngine.Context.DiscountsMode.PreserveOnRepricing;
                 }
@@ -22,7 +22,7 @@ namespace Quarimex.Pos.Host.Loyalty
             }
             else
             {
-                if (postUpdateDiscounts.HasFlag(Contracts.Data.DiscountsMode.ManualRepriceItems))
+                if (requestDiscountsMode.HasFlag(Contracts.Data.DiscountsMode.ManualRepriceItems))
                 {
                     builder.DiscountsMode |= LoyaltyProgramEngine.Context.DiscountsMode.PreserveOnRepricing;
                 }

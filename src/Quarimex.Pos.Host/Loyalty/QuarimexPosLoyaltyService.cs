@@ -27,7 +27,6 @@ namespace Quarimex.Pos.Host.Loyalty
     using ChequeGenerationMode = Quarimex.Pos.Contracts.Data.ChequeGenerationMode;
     using DiscountsMode = LoyaltyProgramEngine.Context.DiscountsMode;
     using Guest = Domain.BO.Guest;
-    using GuestCategory = Domain.BO.GuestCategory;
     using PosOrder = Domain.BO.PosOrder;
 
     public class QuarimexPosLoyaltyService
@@ -192,7 +191,7 @@ namespace Quarimex.Pos.Host.Loyalty
                 processor.Process(counter, order.Id);
             }
 
-            discountProcessor.ProcessOperations(order, operations, canLog: true);
+            discountProcessor.ProcessOperations(order, operations, deletePayFromBalanceTransactions: true);
         }
 
         public IEnumerable<ApplicableMarketingCampaignInfo> GetWalletOperations(LoyaltyResult loyaltyResult, int initialCampaignOrder)
@@ -254,7 +253,7 @@ namespace Quarimex.Pos.Host.Loyalty
             Guest guest = null;
             if (order.GuestId != null)
             {
-                guest = (Guest)Domain.Repositories.Guest.GetById(session, order.GuestId.Value);
+                guest = Domain.Repositories.Guest.GetById(session, order.GuestId.Value);
             }
 
             var transactions = Domain.Repositories.Transaction.GetNotResetPayFromBalanceTransactions(session, guest, order.CertificateId, order.Id);
@@ -286,7 +285,7 @@ namespace Quarimex.Pos.Host.Loyalty
                 Guest guest = null;
                 if (order.GuestId != null)
                 {
-                    guest = (Guest)Domain.Repositories.Guest.GetById(session, order.GuestId.Value);
+                    guest = Domain.Repositories.Guest.GetById(session, order.GuestId.Value);
                 }
 
                 var transactions = Domain.Repositories.Transaction.GetNotResetPayFromBalanceTransactions(session, guest, order.CertificateId, order.Id);
@@ -323,7 +322,7 @@ namespace Quarimex.Pos.Host.Loyalty
         private static void ResetTransaction(ISession session, SetGuestCategoryTransaction transaction)
         {
             var guest = transaction.Guest;
-            var category = (GuestCategory)Domain.Repositories.GuestCategory.GetById(session, transaction.GuestCategoryId);
+            var category = Domain.Repositories.GuestCategory.GetById(session, transaction.GuestCategoryId);
             if (Domain.Repositories.GuestCategoryBinding.DeleteBindingIfExists(session, guest, category))
             {
                 var removeTransaction = new RemoveGuestCategoryTransaction(
@@ -349,7 +348,7 @@ namespace Quarimex.Pos.Host.Loyalty
         private static void ResetTransaction(ISession session, RemoveGuestCategoryTransaction transaction)
         {
             var guest = transaction.Guest;
-            var category = (GuestCategory)Domain.Repositories.GuestCategory.GetById(session, transaction.GuestCategoryId);
+            var category = Domain.Repositories.GuestCategory.GetById(session, transaction.GuestCategoryId);
             if (Domain.Repositories.GuestCategoryBinding.AddBinding(session, guest, category))
             {
                 var setTransaction = new SetGuestCategoryTransaction(

@@ -35,11 +35,9 @@ namespace Quarimex.Pos.Host.Loyalty
 
         private void Process(IDiscountOperation operation, PosOrder order, Domain.BO.Guest guestBo)
         {
-            decimal discountSum = operation.DiscountSum;
+            DiscountSumTransactionUnconfirmed transaction = new DiscountSumTransactionUnconfirmed(SystemTime.NowOffset, guestBo, order, operation.DiscountSum, operation.MarketingCampaignId, operation.ActionId);
 
-            DiscountSumTransactionUnconfirmed dT = new DiscountSumTransactionUnconfirmed(SystemTime.NowOffset, guestBo, order, discountSum, operation.MarketingCampaignId, operation.ActionId);
-
-            Repositories.Transaction.Add(session, dT);
+            Repositories.Transaction.Add(session, transaction);
         }
     }
 }

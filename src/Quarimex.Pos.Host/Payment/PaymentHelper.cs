@@ -38,8 +38,7 @@ namespace Quarimex.Pos.Host.Payment
                 Domain.BO.Guest guest = null;
                 if (order.GuestId != null)
                 {
-                    IGuestRepository guestRepos = Repositories.Guest;
-                    guest = guestRepos.GetById(session, (Guid)order.GuestId);
+                    guest = Repositories.Guest.GetById(session, (Guid)order.GuestId);
                 }
                 balanceTransactions = Repositories.Transaction.GetNotResetPayFromBalanceTransactions(session, guest, order.CertificateId, order.Id);
             }
@@ -49,8 +48,8 @@ namespace Quarimex.Pos.Host.Payment
             {
                 decimal paymentNotCoveredSum = requestedPayment.Sum;
 
-                var paymentValue = paymentsDict.Keys.SingleOrDefault(blnc => blnc.Wallet.Id == requestedPayment.WalletId);
-                if (paymentValue == null)
+                var balanceInfo = paymentsDict.Keys.SingleOrDefault(balance => balance.Wallet.Id == requestedPayment.WalletId);
+                if (balanceInfo == null)
                 {
                     throw new InvalidOperationException(
                         string.Format("Loyalty result contains no payment from wallet {0} operations.", requestedPayment.WalletId));
@@ -65,10 +64,10 @@ namespace Quarimex.Pos.Host.Payment
                     continue;
                 }
 
-                foreach (var paymentInfo in paymentsDict[paymentValue])
+                foreach (var paymentInfo in paymentsDict[balanceInfo])
                 {
                     decimal payedSum = PayFromBalance(
-                        session, order, request.TransactionId, paymentInfo, paymentNotCoveredSum, paymentValue.Wallet.ProgramType == LoyaltyProgramEngine.Context.ProgramType.BonusProgram);
+                        session, order, request.TransactionId, paymentInfo, paymentNotCoveredSum, balanceInfo.Wallet.ProgramType == LoyaltyProgramEngine.Context.ProgramType.BonusProgram);
                     paymentNotCoveredSum -= payedSum;
 
                     if (paymentNotCoveredSum == 0)
