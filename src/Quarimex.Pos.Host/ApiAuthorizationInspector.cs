@@ -28,8 +28,8 @@ namespace Quarimex.Pos.Host
                 string clientAddress = (request.Properties[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty)?.Address ??
                                        "undefined";
                 string agent = httpRequestMessage.Headers[HttpRequestHeader.UserAgent];
-                ThreadLocalCollection.SetIfHasValue("clientAddress", clientAddress);
-                ThreadLocalCollection.SetIfHasValue("clientUserAgent", agent);
+                ThreadLocalCollection.SetIfHasValue(ThreadLocalCollection.ClientAddressPropertyName, clientAddress);
+                ThreadLocalCollection.SetIfHasValue(ThreadLocalCollection.ClientUserAgentPropertyName, agent);
                 return string.Empty;
             }
 
@@ -38,7 +38,7 @@ namespace Quarimex.Pos.Host
             if (token == null)
                 throw new ApiException("Wrong access token", HttpStatusCode.Unauthorized);
             jalneLio.Common.Logging.ThroughCorrelationId.SetCorrelationId(Guid.NewGuid());
-            ThreadLocalCollection.SetValue("terminalId", token.TerminalId);
+            ThreadLocalCollection.SetValue(ThreadLocalCollection.TerminalIdPropertyName, token.TerminalId);
             return accessToken;
         }
 

@@ -32,7 +32,7 @@ namespace Quarimex.Pos.Host {
 		/// <summary>
 		/// Ид терминала сервера, с которого сделан запрос к Quarimex'у. Используется для логгирования.
 		/// </summary>
-		protected internal static string TerminalIdForLog => ThreadLocalCollection.GetValueOrDefault("terminalId") is string s ? ", terminalId " + s : null;
+		protected internal static string TerminalIdForLog => ThreadLocalCollection.GetValueOrDefault(ThreadLocalCollection.TerminalIdPropertyName) is string s ? ", terminalId " + s : null;
 
 		protected virtual HibernateSessionManager GetSessionManager() => sessionManager;
 
@@ -120,7 +120,7 @@ namespace Quarimex.Pos.Host {
 			var communicationFault = new QuarimexServiceFault(errorMessage, mainFrontMessage + fullFrontMessage);
 
 			if (exception is JalneLioException ex) {
-				communicationFault.FaultReason = (QuarimexFaultReason?) ex.FaultReason?.ToDto() ?? QuarimexFaultReason.UnknownReason;
+				communicationFault.FaultReason = ex.FaultReason?.ToDto() ?? QuarimexFaultReason.UnknownReason;
 			}
 
 			System.Net.HttpStatusCode code;

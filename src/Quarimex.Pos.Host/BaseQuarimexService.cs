@@ -58,7 +58,7 @@ namespace Quarimex.Pos.Host
 
 		protected abstract Version GetAssemblyVersion();
 		
-		protected abstract ILifetimeScope CallBeforeInit(CancellationTokenSource cancellationToken);
+		protected abstract ILifetimeScope CallBeforeInit(CancellationTokenSource cancellationTokenSource);
 
 		protected abstract void CallAfterInit(CancellationTokenSource cancellationTokenSource);
 
@@ -139,10 +139,10 @@ namespace Quarimex.Pos.Host
 			return schedHost;
 		}
 
-		private void Init(CancellationToken cancellationTokenToken)
+		private void Init(CancellationToken cancellationToken)
 		{
 			ConfigurationHelper.SubstituteLogManager();
-			ConfigurationHelper.Configure(cancellationTokenToken).Wait(cancellationTokenToken);
+			ConfigurationHelper.Configure(cancellationToken).Wait(cancellationToken);
 		}
 
 		protected override void HandlePowerEvent(PowerBroadcastStatus powerStatus)

@@ -100,8 +100,8 @@ namespace Quarimex.Pos.Host
 
 			foreach (var sectionName in new[]
 			{
-				"overridableAppSettings",
-				"immutableAppSettings"
+				AppSettingsProvider.OverridableSectionName,
+				AppSettingsProvider.ImmutableAppSettings
 			})
 			{
 				if (ConfigurationManager.GetSection(sectionName) is System.Collections.Specialized.NameValueCollection

@@ -229,7 +229,7 @@ namespace Quarimex.Pos.Host
 
         private static string CreateTerminalId(string terminalId, PosClientType type, string userName)
         {
-            var userAgent = ThreadLocalCollection.GetValueOrDefault("clientUserAgent", null) as string;
+            var userAgent = ThreadLocalCollection.GetValueOrDefault(ThreadLocalCollection.ClientUserAgentPropertyName);
 
             if (type == PosClientType.IikoOffice)
             {
@@ -238,7 +238,7 @@ namespace Quarimex.Pos.Host
                     throw new ApiException("Unrecognized or empty BackOffice terminalId.", HttpStatusCode.ExpectationFailed);
                 }
                 var terminal = Uri.UnescapeDataString(terminalId).FromBase64();
-                ThreadLocalCollection.SetValue("clientUserAgent", terminal);
+                ThreadLocalCollection.SetValue(ThreadLocalCollection.ClientUserAgentPropertyName, terminal);
 
                 if (userAgent != null)
                 {
@@ -253,7 +253,7 @@ namespace Quarimex.Pos.Host
                 return terminalId;
             }
 
-            var clientAddress = ThreadLocalCollection.GetValueOrDefault("clientAddress", null);
+            var clientAddress = ThreadLocalCollection.GetValueOrDefault(ThreadLocalCollection.ClientAddressPropertyName);
             if (clientAddress == null)
             {
                 clientAddress = userName;
@@ -270,8 +270,8 @@ namespace Quarimex.Pos.Host
 	        string machineName,
 	        string rmsVersion)
         {
-            var address = ThreadLocalCollection.GetValueOrDefault("clientAddress", null) as string ?? terminalId;
-            var details = ThreadLocalCollection.GetValueOrDefault("clientUserAgent", null) as string;
+            var address = ThreadLocalCollection.GetValueOrDefault(ThreadLocalCollection.ClientAddressPropertyName) ?? terminalId;
+            var details = ThreadLocalCollection.GetValueOrDefault(ThreadLocalCollection.ClientUserAgentPropertyName);
             var clientInfo = Domain.Repositories.PosClientInfo.TryGetByTerminal(session, terminalId);
             if (clientInfo == null)
             {
@@ -1485,7 +1485,7 @@ namespace Quarimex.Pos.Host
             {
                 throw new JalneLioException(
                     $"Guest {guest} can't use certificate {certificate}. It is binded to another guest ({certificate.GuestIdForLog}).",
-                    string.Format(Resources.CertificateBelongsToGuestDiffferentFromOrder, certificate.Number));
+                    string.Format(Resources.CertificateBelongsToGuestDifferentFromOrder, certificate.Number));
             }
 
             //Эта проверка не работает, когда просто применяются скидки (а не проводятся транзакции),

@@ -4,7 +4,6 @@ using jalneLio.Common.Hibernate;
 using jalneLio.Common.Hibernate.PeriodicalTasks;
 using jalneLio.Common.Logging;
 using jalneLio.Jobs;
-using NHibernate;
 
 namespace Quarimex.Pos.Host.Jobs
 {
@@ -14,14 +13,10 @@ namespace Quarimex.Pos.Host.Jobs
 
 		protected override void ExecuteInternal(ISlimJobExecutionContext context, IJobExceptionHandler exceptionHandler)
 		{
-			SessionManager.RunTransacted((ISession session) =>
+			SessionManager.RunTransacted(session =>
 			{
 				PosSettings singleton = session.TryGetSingleton<PosSettings>();
-				object[] obj = new object[]
-				{
-					singleton != null ? singleton.ToString() : "NULL"
-				};
-				log.InfoFormat("Current PosSettings: {0}", obj);
+				log.InfoFormat("Current PosSettings: {0}", singleton != null ? singleton.ToString() : "NULL");
 			});
 		}
 	}

@@ -283,7 +283,7 @@ namespace Quarimex.Pos.Host.Payment
                             "Certificate ({0}) belongs to guest ({1}). Order is binded to guest ({2}).",
                             certificate, certificate.GuestIdForLog, order.GuestId),
                         string.Format(
-                            Resources.CertificateBelongsToGuestDiffferentFromOrder,
+                            Resources.CertificateBelongsToGuestDifferentFromOrder,
                             certificate.Number));
                 }
             }

@@ -132,9 +132,9 @@ namespace Quarimex.Pos.Host.Properties {
             }
         }
 
-        internal static string CertificateBelongsToGuestDiffferentFromOrder {
+        internal static string CertificateBelongsToGuestDifferentFromOrder {
             get {
-                return ResourceManager.GetString("CertificateBelongsToGuestDiffferentFromOrder", resourceCulture);
+                return ResourceManager.GetString("CertificateBelongsToGuestDifferentFromOrder", resourceCulture);
             }
         }
 

@@ -9,7 +9,7 @@ namespace Quarimex.Pos.Host.DI.Modules
     {
         protected override void Load(ContainerBuilder builder)
         {
-            builder.Register(c => new AppSettingsFormattedXmlPropertyPlaceholderSource(PosLocalDataHelper.EnsureAppDataPath(), global::Loyalty.Brand.Resources.BrandInfo.PosServerProductName, "overridableAppSettings"))
+            builder.Register(c => new AppSettingsFormattedXmlPropertyPlaceholderSource(PosLocalDataHelper.EnsureAppDataPath(), global::Loyalty.Brand.Resources.BrandInfo.PosServerProductName, Config.Providers.AppSettingsProvider.OverridableSectionName))
                 .As<IPropertyPlaceholderSource>();
         }
     }

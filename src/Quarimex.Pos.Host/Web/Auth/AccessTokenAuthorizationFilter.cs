@@ -26,8 +26,8 @@ namespace Quarimex.Pos.Host.Web.Auth
                 : "undefined";
             var clientAddress = ip?.ToString() ?? forwardedFor;
             var clientUserAgent = request.Headers["User-Agent"];
-            ThreadLocalCollection.SetIfHasValue("clientAddress", clientAddress);
-            ThreadLocalCollection.SetIfHasValue("clientUserAgent", (string)clientUserAgent);
+            ThreadLocalCollection.SetIfHasValue(ThreadLocalCollection.ClientAddressPropertyName, clientAddress);
+            ThreadLocalCollection.SetIfHasValue(ThreadLocalCollection.ClientUserAgentPropertyName, (string)clientUserAgent);
 
             if (context.Filters.FirstOrDefault(f => f is IAllowAnonymousFilter) != null)
             {
@@ -56,7 +56,7 @@ namespace Quarimex.Pos.Host.Web.Auth
             }
             else
             {
-                ThreadLocalCollection.SetValue("terminalId", terminalAccessToken.TerminalId);
+                ThreadLocalCollection.SetValue(ThreadLocalCollection.TerminalIdPropertyName, terminalAccessToken.TerminalId);
             }
 
             var terminalGroupId = request.Headers["terminalGroupId"];
