@@ -53,6 +53,6 @@ namespace Quarimex.Pos.Converters
 
 		public static Contracts.Data.ProgramType ToDto(this Engine.Context.ProgramType type) => type.ConvertByName<Contracts.Data.ProgramType>();
 
-		public static QuarimexFaultReason ToDto(this JalneLioFaultReason reason) => (QuarimexFaultReason)(int)reason;
+		public static QuarimexFaultReason ToDto(this JalneLioFaultReason reason) => (QuarimexFaultReason)reason;
 	}
 }

@@ -6,6 +6,7 @@ using jalneLio.Common;
 using jalneLio.Common.Logging;
 using jalneLio.Common.Exceptions;
 using LiteDB;
+using midaRex.Pos.Common.Config;
 using Quarimex.Pos.Domain.BO;
 using Quarimex.Pos.Domain.Dal;
 using Quarimex.Pos.Host.Properties;
@@ -19,7 +20,7 @@ namespace Quarimex.Pos.Dal.Hibernate
 		// a relative folder is taken from the program's app-data folder
 		public PosRepositoryFactory(string ordersLiteDbFolderName)
 		{
-			var folder = Path.Combine(AppEnvironment.GetAppDataLocation("iikoCard5"), ordersLiteDbFolderName);
+			var folder = Path.Combine(PosLocalDataHelper.EnsureAppDataPath(), ordersLiteDbFolderName);
 			orderRepository = new Lazy<IOrderRepository>(() => new LiteDbOrderRepository(folder));
 		}
 

@@ -1103,7 +1103,7 @@ namespace Quarimex.Pos.Host
                     var existingGuest = Domain.Repositories.Guest.GetById(session, existingOrder.GuestId.Value);
                     if (
                         existingOrder.GuestId.HasValue &&
-                        Domain.Repositories.Transaction.GetNotResetPayFromBalanceTransactions(session, existingGuest, companyId: null, orderId: existingOrder.Id).Any())
+                        Domain.Repositories.Transaction.GetNotResetPayFromBalanceTransactions(session, existingGuest, certificateId: null, orderId: existingOrder.Id).Any())
                     {
                         throw new InvalidOperationException(
                             $"Can't update order's guest binding for payed order {existingOrder.Id}.");

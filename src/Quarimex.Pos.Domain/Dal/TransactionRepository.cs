@@ -67,10 +67,10 @@ namespace Quarimex.Pos.Domain.Dal
 			});
 		}
 
-		// companyId: the certificate of the order, whose payments count too
-		public IList<IPayFromBalanceTransaction> GetNotResetPayFromBalanceTransactions(ISession session, Guest guest, Guid? companyId, Guid orderId) =>
+		// certificateId: the certificate of the order, whose payments count too
+		public IList<IPayFromBalanceTransaction> GetNotResetPayFromBalanceTransactions(ISession session, Guest guest, Guid? certificateId, Guid orderId) =>
 			ByOrder<PayFromBalanceTransaction>(session, orderId).Where(t => !t.IsReset).ToList()
-				.Where(t => guest != null && t.Guest?.Id == guest.Id || companyId != null && t.CertificateId == companyId)
+				.Where(t => guest != null && t.Guest?.Id == guest.Id || certificateId != null && t.CertificateId == certificateId)
 				.Cast<IPayFromBalanceTransaction>().ToList();
 
 		public IList<RefillWalletFromOrderTransaction> GetNotResetRefillWalletFromOrderTransactions(ISession session, Guest guest, Guid orderId) =>

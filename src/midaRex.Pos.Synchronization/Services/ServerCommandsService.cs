@@ -6,6 +6,7 @@ using jalneLio.Common.Hibernate;
 using jalneLio.Common.Hibernate.DAL;
 using jalneLio.Common.Logging;
 using midaRex.Pos.Common;
+using midaRex.Pos.Common.Config;
 using midaRex.Pos.Synchronization.Helpers;
 using Newtonsoft.Json.Linq;
 using Quarimex.Pos.Domain;
@@ -91,8 +92,7 @@ namespace midaRex.Pos.Synchronization.Services
 			if (posServerState.IsStandaloneMode)
 				return;
 			var version = typeof(ServerCommandsService).Assembly.GetName().Version.ToString();
-			var folder = AppEnvironment.GetAppDataLocation("iikoCard5");
-			Directory.CreateDirectory(folder);
+			var folder = PosLocalDataHelper.EnsureAppDataPath();
 			var versionFile = Path.Combine(folder, "reportedVersion.txt");
 			if (File.Exists(versionFile) && File.ReadAllText(versionFile).Trim() == version)
 				return;
