@@ -74,7 +74,7 @@ namespace Quarimex.Pos.Host
 			if (exception is JalneLioException jalneLioException)
 			{
 				quarimexServiceFault.FaultReason =
-					(QuarimexFaultReason)((int?)jalneLioException.FaultReason?.ToDto() ?? 0);
+					jalneLioException.FaultReason?.ToDto() ?? 0;
 			}
 			var httpStatus = ((exception as System.Web.HttpException)?.GetHttpCode())
 				?? (int)System.Net.HttpStatusCode.BadRequest;

@@ -2,7 +2,7 @@ using Autofac;
 using Autofac.Integration.Wcf;
 using System.ServiceModel;
 
-namespace Quarimex.Pos.Host.ServiceHostInicializer {
+namespace Quarimex.Pos.Host.ServiceHostInitializer {
     internal class ServiceHostInitializer<TContractImpl, TContract> : IServiceHostInitializer
         where TContractImpl : BaseQuarimexController {
         private readonly ILifetimeScope lifetimeScope;

@@ -103,9 +103,9 @@ namespace Quarimex.Pos.Host.Web
             services
                 .AddAuthentication(options =>
                 {
-                    options.DefaultScheme = "Stub";
+                    options.DefaultScheme = StubAuthHandler.StubAuthScheme;
                 })
-                .AddScheme<StubAuthSchemeOptions, StubAuthHandler>("Stub", _ => { });
+                .AddScheme<StubAuthSchemeOptions, StubAuthHandler>(StubAuthHandler.StubAuthScheme, _ => { });
 
             ContainerBuilder builder = new ContainerBuilder();
             // Make sure aspnetcore ILoggerFactory instance, IServiceProvider instance and aspnetcore IHttpContextAccessor are also available to program container
@@ -160,7 +160,7 @@ namespace Quarimex.Pos.Host.Web
                     if (ConfigurationHelper.IsInitializing)
                     {
 #pragma warning disable 618
-                        ErrorInfo json = new ErrorInfo("POS is starting up. Database is still being initialized.", System.Net.HttpStatusCode.ServiceUnavailable)
+                        ErrorInfo errorInfo = new ErrorInfo("POS is starting up. Database is still being initialized.", System.Net.HttpStatusCode.ServiceUnavailable)
 #pragma warning restore 618
                         {
                             UiMessage = Properties.Resources.PosIsStartingUp
@@ -168,7 +168,7 @@ namespace Quarimex.Pos.Host.Web
                         context.Response.StatusCode = StatusCodes.Status503ServiceUnavailable;
                         context.Response.Headers["Retry-After"] = "10";
                         context.Response.ContentType = "application/json; charset=utf-8";
-                        await context.Response.WriteAsync(JsonConvert.SerializeObject(json));
+                        await context.Response.WriteAsync(JsonConvert.SerializeObject(errorInfo));
                         return;
                     }
 

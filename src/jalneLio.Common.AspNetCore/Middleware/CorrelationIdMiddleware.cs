@@ -28,7 +28,7 @@ namespace jalneLio.Common.AspNetCore.Middleware
             string correlationIdStr = null;
             if (context.Request.Query.Keys.Contains("correlationId"))
             {
-                correlationIdStr = (string) context.Request.Query["correlationId"];
+                correlationIdStr = context.Request.Query["correlationId"];
             }
             if (string.IsNullOrWhiteSpace(correlationIdStr))
             {

@@ -27,7 +27,7 @@ namespace Quarimex.Pos.Host.Web.Auth
             var clientAddress = ip?.ToString() ?? forwardedFor;
             var clientUserAgent = request.Headers["User-Agent"];
             ThreadLocalCollection.SetIfHasValue(ThreadLocalCollection.ClientAddressPropertyName, clientAddress);
-            ThreadLocalCollection.SetIfHasValue(ThreadLocalCollection.ClientUserAgentPropertyName, (string)clientUserAgent);
+            ThreadLocalCollection.SetIfHasValue(ThreadLocalCollection.ClientUserAgentPropertyName, clientUserAgent);
 
             if (context.Filters.FirstOrDefault(f => f is IAllowAnonymousFilter) != null)
             {
@@ -50,7 +50,7 @@ namespace Quarimex.Pos.Host.Web.Auth
 
             var headersData = request.Headers["AccessToken"];
             
-            if (!(accessTokenService.DecryptAndCheck((string)headersData) is ITerminalAccessToken terminalAccessToken))
+            if (!(accessTokenService.DecryptAndCheck(headersData) is ITerminalAccessToken terminalAccessToken))
             {
                 throw new ApiException("Wrong access token", HttpStatusCode.Unauthorized);
             }
@@ -60,7 +60,7 @@ namespace Quarimex.Pos.Host.Web.Auth
             }
 
             var terminalGroupId = request.Headers["terminalGroupId"];
-            ThreadLocalCollection.SetValue(nameof(terminalGroupId), (string)terminalGroupId);
+            ThreadLocalCollection.SetValue(nameof(terminalGroupId), terminalGroupId);
             return Task.CompletedTask;
         }
     }

@@ -23,7 +23,7 @@ namespace Quarimex.Pos.Host.Web.Auth
     
         protected override Task<AuthenticateResult> HandleAuthenticateAsync()
         {
-            var claims = new[] { new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier", "") };
+            var claims = new[] { new Claim(ClaimTypes.NameIdentifier, "") };
             var identity = new ClaimsIdentity(claims, nameof(StubAuthHandler));
             var principal = new ClaimsPrincipal(identity);
             var ticket = new AuthenticationTicket(principal, Scheme.Name);

@@ -44,14 +44,13 @@ namespace jalneLio.Common.AspNetCore.NetFw.Extensions
                 await context.Response.WriteAsync(JsonConvert.SerializeObject(errorInfo));
 
                 var logger = IikoBizLogManager.GetLogger(typeof(ExceptionHandlerExtensions));
-                var ex = error.Error;
                 if (exception is ApiException {LogLevel: ApiExceptionLogLevel.Warn} warnException)
                 {
-                    logger.Warn(warnException, "{message} {method} {methodParams}", ex.Message, error.Path, context.Request.QueryString.Value);
+                    logger.Warn(warnException, "{message} {method} {methodParams}", exception.Message, error.Path, context.Request.QueryString.Value);
                 }
                 else
                 {
-                    logger.Error(ex, "{message} {method} {methodParams}", ex.Message, error.Path, context.Request.QueryString.Value);
+                    logger.Error(exception, "{message} {method} {methodParams}", exception.Message, error.Path, context.Request.QueryString.Value);
                 }
             }));
 
@@ -91,7 +90,7 @@ namespace jalneLio.Common.AspNetCore.NetFw.Extensions
             {
                 await next();
 
-                if (context.Response.StatusCode != 404 || context.Response.HasStarted)
+                if (context.Response.StatusCode != StatusCodes.Status404NotFound || context.Response.HasStarted)
                 {
                     return;
                 }

@@ -13,14 +13,12 @@ namespace jalneLio.Common.AspNetCore.NetFw.Extensions
                 throw new ArgumentNullException(nameof(services));
             }
 
-            var builder = services
+            return services
                 .AddMvcCore()
                 .AddAuthorization()
                 .AddFormatterMappings()
                 .AddJsonFormatters()
                 .AddCors();
-
-            return builder;
         }
 
         public static IMvcCoreBuilder AddWebApi(this IServiceCollection services, Action<MvcOptions> setupAction)

@@ -26,11 +26,9 @@ namespace jalneLio.Common.AspNetCore.NetFw.Middleware
 
             if(!string.IsNullOrEmpty(strValue))
             {
-                string sSetRequest = strValue;
-
                 try
                 {
-                    var (found, dto) = RewardTemplateDTOWrapper.Resolve(sSetRequest);
+                    var (found, dto) = RewardTemplateDTOWrapper.Resolve(strValue);
                     if (found)
                     {
                         RewardTemplateDTOWrapper rewardTemplateDtoWrapper = new RewardTemplateDTOWrapper(dto);
@@ -49,7 +47,7 @@ namespace jalneLio.Common.AspNetCore.NetFw.Middleware
 
                     }
                 }
-                catch (Exception e) when (context.Request.Body == requestBody)
+                catch (Exception) when (context.Request.Body == requestBody)
                 {
 
                 }
@@ -58,11 +56,11 @@ namespace jalneLio.Common.AspNetCore.NetFw.Middleware
                 {
 
                     {
-                        if (JToken.Parse(sSetRequest) is { } body)
+                        if (JToken.Parse(strValue) is { } body)
                         {
-                            if ((CreateDiscountTemplateRequestDto)body.ToObject(typeof(CreateDiscountTemplateRequestDto)) is { } birthday4)
+                            if ((CreateDiscountTemplateRequestDto)body.ToObject(typeof(CreateDiscountTemplateRequestDto)) is { } createDiscountTemplateRequest)
                             {
-                                String sbody = Newtonsoft.Json.JsonConvert.SerializeObject(birthday4);
+                                String sbody = Newtonsoft.Json.JsonConvert.SerializeObject(createDiscountTemplateRequest);
 
                                 if (!string.IsNullOrEmpty(sbody))
                                 {
@@ -73,9 +71,9 @@ namespace jalneLio.Common.AspNetCore.NetFw.Middleware
                                     return;
                                 }
                             }
-                            if ((UpdateDiscountTemplateRequestDto)body.ToObject(typeof(UpdateDiscountTemplateRequestDto)) is { } birthday3)
+                            if ((UpdateDiscountTemplateRequestDto)body.ToObject(typeof(UpdateDiscountTemplateRequestDto)) is { } updateDiscountTemplateRequest)
                             {
-                                String sbody = Newtonsoft.Json.JsonConvert.SerializeObject(birthday3);
+                                String sbody = Newtonsoft.Json.JsonConvert.SerializeObject(updateDiscountTemplateRequest);
 
                                 if (!string.IsNullOrEmpty(sbody))
                                 {
@@ -124,7 +122,7 @@ namespace jalneLio.Common.AspNetCore.NetFw.Middleware
                         }
                     }
                 }
-                catch (Exception e) when (context.Request.Body == requestBody)
+                catch (Exception) when (context.Request.Body == requestBody)
                 {
 
                 }
